@@ -13,7 +13,6 @@ using GarreZo.Models.SQLite;
 using GarreZo.Models;
 using Microsoft.Maui.Controls;
 using System.Text;
-using GarreZo.Utilities;
 using Newtonsoft.Json;
 using System.Diagnostics;
 using Newtonsoft.Json.Serialization;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using GarreZo.Common;
-using GarreZo.Utilities;
 using Microsoft.Maui;
 using Microsoft.Maui.Dispatching;
 
@@ -32,15 +31,21 @@ namespace GarreZo.Controls
 
         // --- wrap AndroidWebKit (avoids direct Android namespace exposure) ---
         public bool EZCanGoBack =>
+#if ANDROID
             (Handler?.PlatformView as global::Android.Webkit.WebView)?.CanGoBack() == true;
+#else
+            false;
+#endif
 
         /// <summary>
         /// Like EZCanGoBack, this does nothing until a handler has attached an Android WebView.
         /// </summary>
         public void EZGoBack()
         {
+#if ANDROID
             if (Handler?.PlatformView is global::Android.Webkit.WebView wv)
                 wv.GoBack();
+#endif
         }
 
         // --- async JS bridge (does not override base) ---

@@ -1,7 +1,9 @@
 using System.Web;
 using GarreZo.Common;
 using GarreZo.Controls;
+#if ANDROID
 using GarreZo.Platforms.Android.Handlers;
+#endif
 using GarreZo.ViewModels;
 using FFImageLoading.Maui;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -15,11 +17,12 @@ using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net;
+#if ANDROID
 using Xamarin.Android.Net;
+#endif
 using GarreZo.Models.SQLite;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
-using GarreZo.Platforms.Android.Helpers;
 using Microsoft.Maui.ApplicationModel;
 using WebView = Microsoft.Maui.Controls.WebView;
 
@@ -55,11 +58,13 @@ public partial class HomeWebPage : ContentPage
             this.webPageViewModel.SwipeBackAction = HandleSwipeBack;
             // Cookies left by an earlier session are cleared before the new ones are written, so
             // the portal never sees another user's Token or AdultID.
+#if ANDROID
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 Android.Webkit.CookieManager.Instance.RemoveAllCookies(null);
                 Android.Webkit.CookieManager.Instance.RemoveSessionCookies(null);
             }
+#endif
        
             loadAdultId(user);
 
@@ -113,7 +118,9 @@ public partial class HomeWebPage : ContentPage
             }
 
 
+#if ANDROID
             EZWebViewHandler.NetworkErrorOccurred += ShowNetworkErrorView;
+#endif
 
         }
         catch (Exception e)
@@ -154,7 +161,9 @@ public partial class HomeWebPage : ContentPage
             webPageViewModel.IsBusy = false;
         };
 
+#if ANDROID
         MainActivity.AppBecameActive += _androidResumeHandler;
+#endif
 
     }
 
@@ -164,7 +173,9 @@ public partial class HomeWebPage : ContentPage
 
         if (_androidResumeHandler != null)
         {
+#if ANDROID
             MainActivity.AppBecameActive -= _androidResumeHandler;
+#endif
             _androidResumeHandler = null;
         }
         // The spinner is hidden two seconds after the page is left, covering the push of LoginPage
@@ -195,11 +206,13 @@ public partial class HomeWebPage : ContentPage
          // Dispatch the navigation to the main thread
         MainThread.BeginInvokeOnMainThread(() =>
         {
+#if ANDROID
             // Get the native WebView and load a URL
             var nativeWebView = webView.Handler?.PlatformView as Android.Webkit.WebView;
             // The native Android WebView is driven directly here, bypassing the bound Source. When
             // the handler is not attached yet, nothing loads.
             nativeWebView?.LoadUrl(App.BASE_URL + "/" + App.WEB_APP + "/communication");
+#endif
         });
     }
 
@@ -223,6 +236,7 @@ public partial class HomeWebPage : ContentPage
     }
     private void SetCookiesForPlatform(Uri uri, CookieContainer cookieContainer)
     {
+#if ANDROID
         var cookieManager = Android.Webkit.CookieManager.Instance;
         cookieManager.SetAcceptCookie(true);
 
@@ -235,6 +249,7 @@ public partial class HomeWebPage : ContentPage
 
          // Flush persists the cookies to storage before the WebView's first request.
          Android.Webkit.CookieManager.Instance.Flush();
+#endif
     }
 
     private async void webView_NavigatedIOS(object sender, EventArgs e)

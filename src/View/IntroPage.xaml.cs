@@ -1,9 +1,35 @@
 using Microsoft.Maui.ApplicationModel;
 using System;
 using GarreZo.ViewModels;
+using GarreZo.Services;
+
+using Newtonsoft.Json;
+
 namespace GarreZo.View;
+
+[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class IntroPage : ContentPage
 {
+    #region "Local Classes"
+
+    private sealed partial class ChildAccount
+    {
+        /// <summary>
+        /// Whether looking up the child's account succeeded; defaults to false until set.
+        /// </summary>
+        public bool Success { get; set; }
+    }
+
+    private sealed partial class IntroState
+    {
+        /// <summary>
+        /// Takes no arguments and runs no setup of its own.
+        /// </summary>
+        public IntroState()
+        {
+        }
+    }
+    #endregion
 
 
 	IntroViewModel viewModel;
@@ -54,21 +80,7 @@ public partial class IntroPage : ContentPage
 
     public async void GoToQRScanPage()
     {
-        // The explanation alert is shown before the system prompt, so the user knows why the
-        // camera is needed. If permission is still not granted afterwards, the method just returns
-        // and the user stays on this page.
-        var status = await Permissions.CheckStatusAsync<Permissions.Camera>();
-        if (status != PermissionStatus.Granted)
-        {
-            await DisplayAlert(viewModel.Cameraaccesstext1, viewModel.Cameraaccesstext2, viewModel.Continue);
-
-            status = await Permissions.RequestAsync<Permissions.Camera>();
-        }
-
-        if (status == PermissionStatus.Granted)
-        {
-            await Navigation.PushAsync(new QRCodeScanPage());
-        }
+        await QRCodeScanPage.OpenAsync(this, viewModel.Cameraaccesstext1, viewModel.Cameraaccesstext2, viewModel.Continue);
     }
 
 }

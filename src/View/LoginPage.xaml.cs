@@ -16,8 +16,12 @@ using Microsoft.Maui.Networking;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+#if ANDROID
 using Android.Webkit;
+#endif
 using System.Diagnostics;
+using GarreZo.Models;
+using GarreZo.Services;
 
 namespace GarreZo.View
 {
@@ -31,6 +35,12 @@ namespace GarreZo.View
         private bool webviewLoadFailed;
         private long lastPress;
         private bool isWebViewLoaded;
+        public LoginPage()
+        {
+            // Builds the compiled layout; named elements exist only after this call.
+            InitializeComponent();
+        }
+
         public LoginPage(bool autoLogin, bool fromNotificationClick)
         {
             this.autoLogin = autoLogin;
@@ -223,6 +233,7 @@ namespace GarreZo.View
             }
             // Cookies and the platform cache are cleared on every navigation, so each alert load
             // starts with no stored session or cached content.
+#if ANDROID
             var cookieManager = Android.Webkit.CookieManager.Instance;
             cookieManager.RemoveAllCookies(null);
             cookieManager.Flush();
@@ -230,6 +241,7 @@ namespace GarreZo.View
             {
                 androidWebView.ClearCache(true);
             }
+#endif
             // The alert page itself and its not-found page load inside the view; returning here
             // leaves AlertIsBusy set, and the Navigated handler clears it once loading finishes.
             if (args.Url.Contains("loginalert") ||

@@ -29,6 +29,27 @@ public partial class QRCodeScanPage : ContentPage
         Camera.CameraEnabled = true;
     }
 
+    /// <summary>
+    /// Opens the scanner from another page. The explanation alert is shown before the system
+    /// prompt, so the user knows why the camera is needed. If permission is still not granted
+    /// afterwards, the method just returns and the user stays on that page.
+    /// </summary>
+    public static async Task OpenAsync(ContentPage page, string title, string message, string accept)
+    {
+        var status = await Permissions.CheckStatusAsync<Permissions.Camera>();
+        if (status != PermissionStatus.Granted)
+        {
+            await page.DisplayAlert(title, message, accept);
+
+            status = await Permissions.RequestAsync<Permissions.Camera>();
+        }
+
+        if (status == PermissionStatus.Granted)
+        {
+            await page.Navigation.PushAsync(new QRCodeScanPage());
+        }
+    }
+
     protected override void OnAppearing()
     {
         base.OnAppearing();

@@ -1,6 +1,5 @@
 using GarreZo.Common;
 using GarreZo.Models;
-using GarreZoService;
 using ImageCropper.Maui;
 using System.Collections.ObjectModel;
 using SkiaSharp;

@@ -134,6 +134,8 @@ namespace GarreZo.ViewModels
 
         public Command<OrganizationDB> OrganizationTapped { get; }
 
+        public Command EnrollCommand { get; }
+
         public ObservableCollection<Language> PriorityLanguagesJSON { get; set; }
         public Command LanguageChangeCommand { get; }
 
@@ -161,6 +163,7 @@ namespace GarreZo.ViewModels
             StateTapped = new Command<ProgramModel>(OnStateTapped);
             ProgramTapped = new Command<ProgramModel>(OnProgramTapped);
             OrganizationTapped = new Command<OrganizationDB>(OnOrganizationTapped);
+            EnrollCommand = new Command(OnEnroll);
             Navigation = navigation;
 
             LanguageChangeCommand = new Command<Language>(OnLanguageChange);
@@ -294,6 +297,8 @@ namespace GarreZo.ViewModels
             IsBusy = true;
             SelectedItem = null;
             LoadItemsCommand.Execute(null);
+            OrganizationDBs = App.Database.GetOrganizations();
+            OnPropertyChanged(nameof(OrganizationDBs));
 
             // Sets the current user before the language list and the accessibility check run.
             user = App.Database.GetCurrentUser();
@@ -344,7 +349,33 @@ namespace GarreZo.ViewModels
             item.Language = Utils.LanguageCode;
             item.AccessibilitySettingsJson = JsonConvert.SerializeObject(settings);
             await App.Database.InsertOrUpdateUserLogin(item);
-            await Navigation.PushAsync(new LoginPage(true));
+            await Navigation.PushAsync(new LoginPage(true, false));
+        }
+
+        /// <summary>
+        /// Saves the organization in the enroll dialog as a new enrollment, with the portal and
+        /// API names built from its feature reply as LoginPage.UpdateFeatures builds them, then
+        /// selects it like a saved one.
+        /// </summary>
+        private void OnEnroll()
+        {
+            IsEnrollDialogeVisible = false;
+            OnItemSelected(new UserLogin
+            {
+                pk_id = Guid.NewGuid().ToString(),
+                CompanyCode = CompanyCode,
+                CompanyName = Name,
+                CompanyProgram = Description,
+                ImageString = ImageString,
+                BASE_URL = Utils.GetBaseURL(),
+                WEB_APP = ParentAppName,
+                API_URL = Utils.GetAPI_URL(ReleaseVersion),
+                API_AUTH = Utils.GetAPI_Name("Authentication", ReleaseVersion),
+                API_LOC = Utils.GetAPI_Name("Location", ReleaseVersion),
+                API_DEM = Utils.GetAPI_Name("Demographics", ReleaseVersion),
+                API_COM = Utils.GetAPI_Name("Communication", ReleaseVersion),
+                API_CUST = Utils.GetAPI_Name("Customer", ReleaseVersion),
+            });
         }
 
         private async void OnDeleteTapped(UserLogin item)
@@ -417,7 +448,7 @@ namespace GarreZo.ViewModels
                     }
                     else
                     {
-                        response = http.GET($"{Utils.GetAPI_URL()}/{ApiName}/{this.CompanyCode}/feature", null);
+                        response = http.GET($"{Utils.GetAPI_URL("")}/{ApiName}/{this.CompanyCode}/feature", null);
                     }
 
 

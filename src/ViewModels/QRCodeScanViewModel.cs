@@ -107,7 +107,7 @@ namespace GarreZo.ViewModels
                     App.Database.ClearUserSelection();
                     user.IsCurrentUser = true;
                     App.Database.InsertOrUpdateUserLogin(user);
-                    await Navigation.PushAsync(new LoginPage(true));
+                    await Navigation.PushAsync(new LoginPage(true, false));
                     clearNavigationStack();
                 }
             }

@@ -1,0 +1,7 @@
+namespace GarreZo.Services
+{
+    public interface IDeviceSpecificService
+    {
+        void ClearCookies();
+    }
+}
