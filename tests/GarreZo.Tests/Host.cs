@@ -1,0 +1,83 @@
+using Device;
+using GarreZo.Common;
+using GarreZo.Models.SQLite;
+using Microsoft.Extensions.DependencyInjection;
+using SQLite;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GarreZo.Tests;
+
+/// <summary>
+/// The phone under every test, and the app started on it as Android starts it.
+/// </summary>
+public static class Host
+{
+    static Host() => Phone.Start(Path.Combine(Path.GetTempPath(), $"garrezo-tests-{Environment.ProcessId}"));
+
+    /// <summary>A phone with the app installed and nothing saved yet.</summary>
+    public static void Reset()
+    {
+        _ = App.Database;
+        using (var db = new SQLiteConnection(Utils.DatabasePath))
+        {
+            db.DeleteAll<UserLogin>();
+            db.DeleteAll<OrganizationDB>();
+        }
+        Phone.Settings.Clear();
+        Phone.Answers.Clear();
+        Phone.Screen.Clear();
+        Phone.Opened.Clear();
+        Phone.WebView.Scripts.Clear();
+        Phone.Network = NetworkAccess.Internet;
+        Phone.Fingerprint.Enrolled = false;
+        Phone.Fingerprint.Asked = 0;
+        Utils.LanguageCode = "en";
+        Utils.RedirectURL = "";
+        Utils.PDF_PATH = null;
+        Utils.BiometricCancelledByUser = false;
+    }
+
+    public static Window Start()
+    {
+        var services = MauiProgram.CreateMauiApp().Services;
+        var window = (Window)services.GetRequiredService<IApplication>().CreateWindow(null);
+        Phone.Show(window);
+        return window;
+    }
+
+    public static Page Top(this Window window) => window.Page.Navigation.NavigationStack.Last();
+
+    public static T Find<T>(this Element root, Func<T, bool> match = null) where T : Element =>
+        root.GetVisualTreeDescendants().OfType<T>().First(e => match == null || match(e));
+
+    public static async Task Until(Func<bool> condition, string what)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition(), what);
+    }
+
+    /// <summary>An enrollment saved as the lookup saves it, for the portal stand-in's data.</summary>
+    public static UserLogin Enrollment(string code, bool current, string release = "")
+    {
+        var user = new UserLogin
+        {
+            pk_id = Guid.NewGuid().ToString(),
+            CompanyCode = code,
+            CompanyName = code,
+            BASE_URL = Utils.GetBaseURL(),
+            WEB_APP = "parentportal" + release,
+            API_URL = Utils.GetAPI_URL(release),
+            API_AUTH = Utils.GetAPI_Name("Authentication", release),
+            API_LOC = Utils.GetAPI_Name("Location", release),
+            API_DEM = Utils.GetAPI_Name("Demographics", release),
+            API_COM = Utils.GetAPI_Name("Communication", release),
+            API_CUST = Utils.GetAPI_Name("Customer", release),
+            Language = "en",
+            IsCurrentUser = current,
+        };
+        App.Database.InsertOrUpdateUserLogin(user);
+        return user;
+    }
+}
