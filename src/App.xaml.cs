@@ -50,6 +50,7 @@ namespace GarreZo
             // The app always starts in Light theme. LoadTheme below then swaps the resource
             // dictionaries to match the device theme.
             Application.Current.UserAppTheme = AppTheme.Light;
+            RequestedThemeChanged += OnRequestedThemeChange;
 
             // Both loads run without being awaited, so their order relative to first page creation
             // is not fixed.

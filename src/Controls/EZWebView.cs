@@ -56,6 +56,16 @@ namespace GarreZo.Controls
             await Task.Run(() => RequestEvaluateJavaScript?.Invoke(this, request));
         }
         
+        /// <summary>
+        /// Hides WebView's own method, which the handler does not serve, so every script the app
+        /// runs takes the request path above. The handler returns no result.
+        /// </summary>
+        public new async Task<string> EvaluateJavaScriptAsync(string script)
+        {
+            await EvaluateJavaScriptAsync(new EvaluateJavaScriptAsyncRequest(script));
+            return null;
+        }
+
         public void Cleanup()
         {
             _displayJSTextAction = null;

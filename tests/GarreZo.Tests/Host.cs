@@ -2,6 +2,7 @@ using Device;
 using GarreZo.Common;
 using GarreZo.Models.SQLite;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using SQLite;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -56,6 +57,27 @@ public static class Host
         for (var i = 0; i < 200 && !condition(); i++)
             await Task.Delay(50);
         Assert.True(condition(), what);
+    }
+
+    public static void Click(this Button button) => ((IButtonController)button).SendClicked();
+
+    /// <summary>What the portal stand-in kept from the app's posts to one endpoint.</summary>
+    public static List<JObject> Received(string endpoint) =>
+        File.ReadAllLines(Environment.GetEnvironmentVariable("PORTAL_RECEIVED")).Select(JObject.Parse)
+            .Where(line => (string)line["endpoint"] == endpoint).ToList();
+
+    /// <summary>A user signed in at the portal, as the sign-in leaves the enrollment.</summary>
+    public static async Task<UserLogin> SignedIn(this UserLogin user, string email, string password)
+    {
+        using var client = new HttpClient();
+        var reply = await client.PostAsync($"{user.API_URL}/{user.API_AUTH}/{user.CompanyCode}/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password", ["username"] = email, ["password"] = password,
+        }));
+        user.userName = email;
+        user.access_token = (string)JObject.Parse(await reply.Content.ReadAsStringAsync())["access_token"];
+        await App.Database.InsertOrUpdateUserLogin(user);
+        return user;
     }
 
     /// <summary>An enrollment saved as the lookup saves it, for the portal stand-in's data.</summary>
