@@ -1,0 +1,78 @@
+using Device;
+using GarreZo.Common;
+using GarreZo.View;
+using GarreZo.ViewModels;
+
+namespace GarreZo.Tests;
+
+/// <summary>Sign in with the password (job 6) and with a fingerprint (job 7).</summary>
+public class SignInTests
+{
+    static async Task<(Window, LoginPage, LoginViewModel)> OpenLogin()
+    {
+        var window = Host.Start();
+        var login = Assert.IsType<LoginPage>(window.Top());
+        await Host.Until(() => login.BindingContext is LoginViewModel, "the login page appeared");
+        return (window, login, (LoginViewModel)login.BindingContext);
+    }
+
+    [Fact]
+    public async Task Password_sign_in_opens_the_portal_signed_in_and_shows_the_servers_refusal()
+    {
+        Host.Reset();
+        Host.Enrollment("acme", current: true);
+        var (window, login, vm) = await OpenLogin();
+        var password = login.Find<Entry>(e => e.IsPassword);
+        var signIn = login.Find<Button>(b => b.Text == vm.LoginText);
+        login.Find<Entry>(e => !e.IsPassword).Text = "ann@example.com";
+
+        signIn.Click();
+        await Host.Until(() => Phone.Screen.Contains("|" + Utils.GetText("login.empty")), "the empty-field message");
+
+        password.Text = "wrong";
+        signIn.Click();
+        await Host.Until(() => Phone.Screen.Contains("|The user name or password is incorrect."), "the server's message");
+        Assert.Same(login, window.Top());
+        Assert.Null(App.Database.GetCurrentUser().access_token);
+
+        password.Text = "Secret-1";
+        signIn.Click();
+        await Host.Until(() => window.Top() is HomeWebPage && window.Page.Navigation.NavigationStack.Count == 1, "the portal alone on the stack");
+        var user = App.Database.GetCurrentUser();
+        Assert.False(string.IsNullOrEmpty(user.access_token));
+        Assert.Equal(7, user.user_id);
+        Assert.Equal("Parent", user.accessType);
+        Assert.Equal("home", Utils.RedirectURL);
+        Assert.True(((HomeWebPage)window.Top()).IsUserAuthenicated);
+    }
+
+    [Fact]
+    public async Task Fingerprint_is_offered_once_after_a_password_sign_in_then_signs_in_and_a_cancel_stays()
+    {
+        Host.Reset();
+        Host.Enrollment("acme", current: true);
+        Phone.Fingerprint.Enrolled = true;
+        var (window, login, vm) = await OpenLogin();
+        Assert.Equal(0, Phone.Fingerprint.Asked);
+        login.Find<Entry>(e => !e.IsPassword).Text = "ann@example.com";
+        login.Find<Entry>(e => e.IsPassword).Text = "Secret-1";
+        Phone.Answers.Enqueue(Utils.GetText("common.yes"));
+        login.Find<Button>(b => b.Text == vm.LoginText).Click();
+        await Host.Until(() => window.Top() is HomeWebPage, "the portal opened");
+        var user = App.Database.GetCurrentUser();
+        Assert.True(user.IsBiometricAsked && user.IsBiometricEnabled);
+        Assert.DoesNotContain("Secret-1", user.passwordEnc);
+
+        Phone.Fingerprint.Next = Finger.Touch;
+        window = Host.Start();
+        await Host.Until(() => window.Top() is HomeWebPage, "the fingerprint signed in");
+        Assert.Equal(1, Phone.Fingerprint.Asked);
+        Assert.Single(Phone.Screen, line => line.EndsWith(Utils.GetText("login.biometric_question")));
+
+        Phone.Fingerprint.Next = Finger.Cancel;
+        (window, login, _) = await OpenLogin();
+        await Host.Until(() => Phone.Fingerprint.Asked == 2, "the fingerprint asked for");
+        Assert.True(Utils.BiometricCancelledByUser);
+        Assert.Same(login, window.Top());
+    }
+}
