@@ -14,16 +14,27 @@ namespace GarreZo.Tests;
 /// </summary>
 public static class Host
 {
-    static Host() => Phone.Start(Path.Combine(Path.GetTempPath(), $"garrezo-tests-{Environment.ProcessId}"));
-
-    /// <summary>A phone with the app installed and nothing saved yet.</summary>
-    public static void Reset()
+    static Host()
     {
+        Phone.Start(Path.Combine(Path.GetTempPath(), $"garrezo-tests-{Environment.ProcessId}"));
         _ = App.Database;
+    }
+
+    /// <summary>
+    /// A phone with the app installed and nothing saved yet, once what the last test's pages still
+    /// had running (a login page's feature refresh) has stopped writing.
+    /// </summary>
+    public static async Task Reset()
+    {
         using (var db = new SQLiteConnection(Utils.DatabasePath))
         {
-            db.DeleteAll<UserLogin>();
-            db.DeleteAll<OrganizationDB>();
+            do
+            {
+                db.DeleteAll<UserLogin>();
+                db.DeleteAll<OrganizationDB>();
+                await Task.Delay(300);
+            }
+            while (db.Table<UserLogin>().Count() > 0);
         }
         Phone.Settings.Clear();
         Phone.Answers.Clear();
@@ -60,6 +71,11 @@ public static class Host
     }
 
     public static void Click(this Button button) => ((IButtonController)button).SendClicked();
+
+    /// <summary>The user taps a view's gesture recognizer (a double tap for one that needs two).</summary>
+    public static void Tap(this Microsoft.Maui.Controls.View view, int recognizer = 0) =>
+        typeof(TapGestureRecognizer).GetMethod("SendTapped", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(view.GestureRecognizers[recognizer], new object[] { view, null });
 
     /// <summary>What the portal stand-in kept from the app's posts to one endpoint.</summary>
     public static List<JObject> Received(string endpoint) =>

@@ -8,9 +8,9 @@ namespace GarreZo.Tests;
 public class PortalTests
 {
     [Fact]
-    public void Error_reports_are_posted_when_online_and_not_when_offline()
+    public async Task Error_reports_are_posted_when_online_and_not_when_offline()
     {
-        Host.Reset();
+        await Host.Reset();
         var user = Host.Enrollment("acme", current: true);
         user.userName = "ann@example.com";
         App.Database.InsertOrUpdateUserLogin(user);
@@ -32,7 +32,7 @@ public class PortalTests
     [Fact]
     public async Task Device_registration_is_kept_for_a_signed_in_user_and_refused_without_a_valid_token()
     {
-        Host.Reset();
+        await Host.Reset();
         var user = await Host.Enrollment("acme", current: true).SignedIn("ann@example.com", "Secret-1");
         Host.Start();
         var api = ServiceHelper.GetService<IApiService>();

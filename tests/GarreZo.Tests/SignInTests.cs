@@ -19,7 +19,7 @@ public class SignInTests
     [Fact]
     public async Task Password_sign_in_opens_the_portal_signed_in_and_shows_the_servers_refusal()
     {
-        Host.Reset();
+        await Host.Reset();
         Host.Enrollment("acme", current: true);
         var (window, login, vm) = await OpenLogin();
         var password = login.Find<Entry>(e => e.IsPassword);
@@ -49,7 +49,7 @@ public class SignInTests
     [Fact]
     public async Task Fingerprint_is_offered_once_after_a_password_sign_in_then_signs_in_and_a_cancel_stays()
     {
-        Host.Reset();
+        await Host.Reset();
         Host.Enrollment("acme", current: true);
         Phone.Fingerprint.Enrolled = true;
         var (window, login, vm) = await OpenLogin();

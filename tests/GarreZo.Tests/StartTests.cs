@@ -5,9 +5,9 @@ namespace GarreZo.Tests;
 public class StartTests
 {
     [Fact]
-    public void Start_opens_intro_without_enrollment_login_with_one_and_organizations_with_several()
+    public async Task Start_opens_intro_without_enrollment_login_with_one_and_organizations_with_several()
     {
-        Host.Reset();
+        await Host.Reset();
         Assert.IsType<IntroPage>(Host.Start().Top());
 
         Host.Enrollment("acme", current: true);
