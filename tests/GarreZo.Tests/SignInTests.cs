@@ -75,4 +75,20 @@ public class SignInTests
         Assert.True(Utils.BiometricCancelledByUser);
         Assert.Same(login, window.Top());
     }
+
+    [Fact]
+    public async Task Forgot_password_opens_the_portal_signed_out_and_back_returns_to_the_login()
+    {
+        await Host.Reset();
+        Host.Enrollment("acme", current: true);
+        var (window, login, vm) = await OpenLogin();
+        login.Find<Button>(b => b.Text == vm.ForgotPasswordText).Click();
+        await Host.Until(() => window.Top() is HomeWebPage, "the portal");
+        var home = (HomeWebPage)window.Top();
+        Assert.False(home.IsUserAuthenicated);
+        Assert.Equal("forgotpassword", Utils.RedirectURL);
+
+        home.SendBackButtonPressed();
+        await Host.Until(() => window.Top() == login, "back on the login");
+    }
 }
