@@ -3,7 +3,6 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Net;
 using Android.Webkit;
-using GarreZo.Resources.Strings;
 using Environment = System.Environment;
 using String = Java.Lang.String;
 using Uri = Android.Net.Uri;

@@ -11,7 +11,6 @@ using Microsoft.Maui;
 using GarreZo.Common;
 using GarreZo.Services;
 using Activity = Android.App.Activity;
-using GarreZo.Messages;
 using Newtonsoft.Json;
 using GarreZo.Models.SQLite;
 

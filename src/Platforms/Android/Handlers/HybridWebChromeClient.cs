@@ -51,6 +51,29 @@ namespace GarreZo.Platforms.Android.Handlers
             });
         }
 
+        /// <summary>
+        /// The portal asks for a file: the callback is kept until the user takes a photo, picks
+        /// one, or cancels the dialog.
+        /// </summary>
+        public override bool OnShowFileChooser(global::Android.Webkit.WebView webView, IValueCallback filePathCallback, FileChooserParams fileChooserParams)
+        {
+            _mainActivity._uploadMessage = filePathCallback;
+            AlertDialog dialog = null;
+            dialog = new AlertDialog.Builder(_context)
+                .SetItems(new[] { Common.Utils.GetText("home.takephoto"), Common.Utils.GetText("home.selectphoto") }, (s, e) =>
+                {
+                    if (e.Which == 0)
+                        TakePictureClicked(filePathCallback, dialog);
+                    else
+                        SelectPictureClicked(filePathCallback, dialog);
+                })
+                .SetNegativeButton(Common.Utils.GetText("common.cancel"), (s, e) => dialog.Cancel())
+                .SetOnCancelListener(this)
+                .Create();
+            dialog.Show();
+            return true;
+        }
+
         public void OnCancel(IDialogInterface dialog)
         {
             try
