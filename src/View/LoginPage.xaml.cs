@@ -57,7 +57,7 @@ namespace GarreZo.View
                 entryPwd.Text = "";
                 // The country code is derived from the base URL: the Canadian host gives "ca", and
                 // any other host gives "us".
-                Utils.SetSharedPreference("CountryCode", App.BASE_URL.Contains("ca.garrezo.com") ? "ca" : "us");
+                Utils.SetSharedPreference("CountryCode", App.BASE_URL.Contains("ca.tracker.example") ? "ca" : "us");
                 // A new view model is created on every appearance, so state such as overlays and
                 // flags resets each time the page is shown.
                 viewModel = new LoginViewModel(fromNotificationClick);

@@ -91,4 +91,25 @@ public class SignInTests
         home.SendBackButtonPressed();
         await Host.Until(() => window.Top() == login, "back on the login");
     }
+
+    [Fact]
+    public async Task A_canadian_enrollments_login_keeps_new_lookups_on_the_canadian_portal()
+    {
+        await Host.Reset();
+        Utils.SetSharedPreference("CountryCode", "ca");
+        Host.Enrollment("acme", current: true);
+        Utils.SetSharedPreference("CountryCode", "us");
+        var (window, login, _) = await OpenLogin();
+
+        login.FindByName<Button>("orgPageButton").Click();
+        await Host.Until(() => window.Top() is OrganizationsPage, "the organizations page");
+        var organizations = (OrganizationsViewModel)window.Top().BindingContext;
+        organizations.CompanyCode = "kc-indy";
+        await organizations.getProgramInfoAsync();
+        organizations.EnrollCommand.Execute(null);
+        await Host.Until(() => App.Database.GetCurrentUser()?.CompanyCode == "kc-indy", "the new enrollment");
+        var user = App.Database.GetCurrentUser();
+        Assert.Equal(("https://ca.tracker.example", "https://ca.tracker.example"), (user.BASE_URL, user.API_URL));
+        Assert.Equal(("Apiv2Authentication", "ApiCustomer"), (user.API_AUTH, user.API_CUST));
+    }
 }
