@@ -145,9 +145,7 @@ namespace GarreZo
                 }
                 catch (Exception ex)
                 {
-                    // This fallback calls GetAPI_URL("Authentication"), while the null branch
-                    // above calls GetAPI_Name("Authentication", "").
-                    return Utils.GetAPI_URL("Authentication");
+                    return Utils.GetAPI_Name("Authentication", "");
                 }
             }
         }
