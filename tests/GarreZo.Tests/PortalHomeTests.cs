@@ -21,6 +21,15 @@ public class PortalHomeTests
         return (window, home);
     }
 
+    /// <summary>The portal asks for a document scan, as it does with SCAN_DOCUMENT#&lt;MB&gt;#&lt;id&gt;.</summary>
+    static async Task<(Window, HomeWebPage, DocScanPage)> OpenScanner(string id)
+    {
+        var (window, home) = await OpenHome();
+        Phone.WebView.Send($"SCAN_DOCUMENT#5#{id}");
+        await Host.Until(() => window.Top() is DocScanPage, "the document scanner");
+        return (window, home, (DocScanPage)window.Top());
+    }
+
     static string Photo(SKColor color)
     {
         var path = Path.Combine(FileSystem.CacheDirectory, $"page-{Guid.NewGuid():N}.jpg");
@@ -70,10 +79,7 @@ public class PortalHomeTests
     public async Task Scanned_pages_reach_the_portal_as_one_pdf_and_an_upload_without_pages_is_refused()
     {
         await Host.Reset();
-        var (window, home) = await OpenHome();
-        Phone.WebView.Send("SCAN_DOCUMENT#5#consent-form");
-        await Host.Until(() => window.Top() is DocScanPage, "the document scanner");
-        var scanner = (DocScanPage)window.Top();
+        var (window, home, scanner) = await OpenScanner("consent-form");
         var vm = (DocScanViewModel)scanner.BindingContext;
         var upload = scanner.Find<Button>(b => b.Text == vm.Confirm);
 
@@ -96,10 +102,8 @@ public class PortalHomeTests
     public async Task Pages_are_selected_cropped_to_a_new_file_and_deleted_with_the_next_page_selected()
     {
         await Host.Reset();
-        var (window, home) = await OpenHome();
-        Phone.WebView.Send("SCAN_DOCUMENT#5#id");
-        await Host.Until(() => window.Top() is DocScanPage, "the document scanner");
-        var vm = (DocScanViewModel)window.Top().BindingContext;
+        var (_, _, scanner) = await OpenScanner("id");
+        var vm = (DocScanViewModel)scanner.BindingContext;
         var first = new ScannedDoc(Photo(SKColors.Red));
         var second = new ScannedDoc(Photo(SKColors.Green));
         vm.AddItem(first);
