@@ -77,6 +77,9 @@ namespace GarreZo
             }
             else if (allRecords != null && allRecords.ToList().Count == 1)
             {
+                // The one saved enrollment is the one that opens, as when it is selected.
+                allRecords[0].IsCurrentUser = true;
+                Database.InsertOrUpdateUserLogin(allRecords[0]);
                 page = new LoginPage(true, false);
             }
             else
@@ -263,7 +266,7 @@ namespace GarreZo
                                 // Only a notification for the organization that is already current
                                 // reaches the web page; a notification for any other saved
                                 // organization is dropped here without switching session.
-                                if (App.database.GetCurrentUser().CompanyCode == matchingUser.CompanyCode)
+                                if (App.database.GetCurrentUser()?.CompanyCode == matchingUser.CompanyCode)
                                 {
                                     if (currentPagee is HomeWebPage homeWebPage)
                                     {
@@ -324,7 +327,7 @@ namespace GarreZo
                                 // messages in place and keeps the session. In every other case,
                                 // including an unauthenticated home page, it falls through and
                                 // switches organization.
-                                if (App.database.GetCurrentUser().CompanyCode == matchingUser.CompanyCode)
+                                if (App.database.GetCurrentUser()?.CompanyCode == matchingUser.CompanyCode)
                                 {
                                     if (currentPagee is HomeWebPage homeWebPage && homeWebPage.IsUserAuthenicated)
                                     {

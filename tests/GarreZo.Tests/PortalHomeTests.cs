@@ -124,7 +124,7 @@ public class PortalHomeTests
     }
 
     [Fact]
-    public async Task A_notification_for_the_current_organization_reaches_the_portal_and_a_tapped_one_for_another_opens_its_login()
+    public async Task A_notification_for_the_current_organization_reaches_the_portal_and_a_tapped_one_for_another_or_with_none_current_opens_its_login()
     {
         await Host.Reset();
         var other = Host.Enrollment("kc-indy", current: false, release: "v2");
@@ -144,5 +144,11 @@ public class PortalHomeTests
         login.Find<Button>(b => b.Text == ((LoginViewModel)login.BindingContext).LoginText).Click();
         await Host.Until(() => window.Top() is HomeWebPage, "the portal of the other organization");
         Assert.Equal("communication", Utils.RedirectURL);
+
+        await App.Database.ClearUserSelection();
+        App.OnNotificationReceived(new Dictionary<string, string> { ["Application"] = "acme", ["Title"] = "Snow day" });
+        Assert.DoesNotContain(Phone.WebView.Scripts, s => s.Contains("Snow day"));
+        App.OnNotificationTapped(new Dictionary<string, string> { ["Application"] = "acme" });
+        await Host.Until(() => window.Top() is LoginPage && App.Database.GetCurrentUser()?.CompanyCode == "acme", "acme's login with none current");
     }
 }
