@@ -167,12 +167,12 @@ namespace GarreZo.ViewModels
         }
 
         /// <summary>
-        /// Only a newly selected entry changes the language; it is kept on the device and with the
-        /// current user.
+        /// Only a newly selected entry of another language changes the language; it is kept on the
+        /// device and with the current user.
         /// </summary>
         void OnLanguageSelected(Language language)
         {
-            if (language == null || !language.IsSelected)
+            if (language == null || !language.IsSelected || language.Code == Utils.LanguageCode)
                 return;
             Utils.LanguageCode = language.Code;
             setLanguagePreferences(language.Code);

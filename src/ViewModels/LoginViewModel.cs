@@ -148,6 +148,8 @@ namespace GarreZo.ViewModels
                     await ShowMessage(error?.detail ?? error?.title ?? error?.message ?? statusCode.ToString());
                     return;
                 }
+                // The enrollment as it stands now, with what the feature refresh saved on it.
+                user = App.Database.GetCurrentUser();
                 user.userName = username.Trim();
                 user.access_token = (string)token["access_token"];
                 user.refresh_token = (string)token["refresh_token"];

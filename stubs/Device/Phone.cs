@@ -4,9 +4,11 @@
 // app's MauiProgram builds, as Android would be there first.
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Animations;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
 
 namespace Device;
 
@@ -68,6 +70,9 @@ public static class Phone
         var alerts = typeof(Page).Assembly.GetType("Microsoft.Maui.Controls.Platform.IAlertManager", true);
         var user = DispatchProxy.Create(alerts, typeof(ScreenUser));
         typeof(Window).GetProperty("AlertManager", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, user);
+        // The window's context holds its animation ticker, as a phone's window does.
+        var context = new MauiContext(new ServiceCollection().AddSingleton<IAnimationManager>(new AnimationManager(new Ticker())).BuildServiceProvider());
+        window.Handler = new ScreenHandler(context);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
     }
@@ -96,6 +101,14 @@ public static class Phone
     }
 
     internal static string Answer() => Answers.Count > 0 ? Answers.Dequeue() : null;
+}
+
+/// <summary>The screen under the app's window: it gives the window its context.</summary>
+class ScreenHandler : ElementHandler<Window, object>
+{
+    public ScreenHandler(IMauiContext context) : base(new PropertyMapper<Window, ScreenHandler>()) => SetMauiContext(context);
+
+    protected override object CreatePlatformElement() => new();
 }
 
 /// <summary>The user in front of the screen, answering what the app shows.</summary>

@@ -17,11 +17,16 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task Password_sign_in_opens_the_portal_signed_in_and_shows_the_servers_refusal()
+    public async Task Password_sign_in_opens_the_portal_signed_in_with_the_refreshed_names_and_shows_the_servers_refusal()
     {
         await Host.Reset();
-        Host.Enrollment("acme", current: true);
+        Host.Enrollment("acme", current: true, release: "v2");
         var (window, login, vm) = await OpenLogin();
+        await Host.Until(() => App.Database.GetCurrentUser().WEB_APP == "parentportal", "the features refreshed");
+        login.FindByName<Button>("btnNotification").Click();
+        await Host.Until(() => vm.ShowMessages, "the messages panel open");
+        login.FindByName<Grid>("viewMessage").Find<ImageButton>().Tap();
+        await Host.Until(() => !vm.ShowMessages, "the messages panel closed");
         var password = login.Find<Entry>(e => e.IsPassword);
         var signIn = login.Find<Button>(b => b.Text == vm.LoginText);
         login.Find<Entry>(e => !e.IsPassword).Text = "ann@example.com";
@@ -44,6 +49,7 @@ public class SignInTests
         Assert.Equal("Parent", user.accessType);
         Assert.Equal("home", Utils.RedirectURL);
         Assert.True(((HomeWebPage)window.Top()).IsUserAuthenicated);
+        Assert.Equal("https://www.tracker.example/parentportal/postlogin", ((WebPageViewModel)window.Top().BindingContext).Source.Url);
     }
 
     [Fact]
