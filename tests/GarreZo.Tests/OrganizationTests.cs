@@ -128,12 +128,13 @@ public class OrganizationTests
     public async Task An_app_link_opens_the_saved_codes_login_or_the_lookup_alone_on_the_stack()
     {
         await Host.Reset();
-        var saved = Host.Enrollment("acme", current: false);
+        var saved = Host.Enrollment("acme", current: false, release: "v2");
         Host.Enrollment("kc-indy", current: true, release: "v2");
         var window = Host.Start();
 
         Application.Current.SendOnAppLinkRequestReceived(new Uri("https://www.tracker.example/parentportal/?app=acme:us"));
         await Host.Until(() => window.Top() is LoginPage && window.Page.Navigation.NavigationStack.Count == 1, "the saved code's login alone");
+        await Host.Until(() => App.Database.GetCurrentUser().WEB_APP == "parentportal", "its features refreshed");
         Assert.Equal(saved.pk_id, App.Database.GetCurrentUser().pk_id);
 
         Application.Current.SendOnAppLinkRequestReceived(new Uri("https://www.tracker.example/parentportal/?app=unknown:us"));
