@@ -10,6 +10,7 @@ using Firebase.Messaging;
 using Java.Interop;
 using Microsoft.Maui.Storage;
 using Android.Webkit;
+using Plugin.Fingerprint;
 
 namespace GarreZo
 {
@@ -37,6 +38,7 @@ namespace GarreZo
 		protected override void OnCreate(Bundle savedInstanceState)
 		{
 			base.OnCreate(savedInstanceState);
+			CrossFingerprint.SetCurrentActivityResolver(() => Microsoft.Maui.ApplicationModel.Platform.CurrentActivity);
 			HandleIntent(Intent);
 		}
 
@@ -58,7 +60,7 @@ namespace GarreZo
 		/// </summary>
 		void HandleIntent(Intent intent)
 		{
-			if (intent?.Action == Intent.ActionView && intent.Data != null)
+			if (intent?.Action == Intent.ActionView && intent.Data?.GetQueryParameter("app") != null)
 			{
 				Microsoft.Maui.Controls.Application.Current?.SendOnAppLinkRequestReceived(new Uri(intent.Data.ToString()));
 			}
