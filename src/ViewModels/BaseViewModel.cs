@@ -133,6 +133,8 @@ namespace GarreZo.ViewModels
             settings = new AccessibilitySettings { fontSize = FontSizeOption, theme = DarkThemeOption };
             var json = JsonConvert.SerializeObject(settings);
             Utils.SetSharedPreference("AccessibilitySettings", json);
+            // Kept on the enrollment as it stands now, not on the copy this page started with.
+            user = App.Database.GetCurrentUser();
             if (user != null)
             {
                 user.AccessibilitySettingsJson = json;
@@ -176,6 +178,7 @@ namespace GarreZo.ViewModels
                 return;
             Utils.LanguageCode = language.Code;
             setLanguagePreferences(language.Code);
+            user = App.Database.GetCurrentUser();
             if (user != null)
             {
                 user.Language = language.Code;

@@ -1,6 +1,8 @@
 using Device;
 using GarreZo.Common;
 using GarreZo.Models.SQLite;
+using GarreZo.View;
+using GarreZo.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using SQLite;
@@ -16,25 +18,31 @@ public static class Host
 {
     static Host()
     {
+        // The app waits on its HTTP replies on pool threads (HTTP.GET); enough of them keep its
+        // background writes prompt.
+        ThreadPool.SetMinThreads(32, 32);
         Phone.Start(Path.Combine(Path.GetTempPath(), $"garrezo-tests-{Environment.ProcessId}"));
         _ = App.Database;
     }
 
     /// <summary>
     /// A phone with the app installed and nothing saved yet, once what the last test's pages still
-    /// had running (a login page's feature refresh) has stopped writing.
+    /// had running (a login page's feature refresh) has written nothing for a second.
     /// </summary>
     public static async Task Reset()
     {
         using (var db = new SQLiteConnection(Utils.DatabasePath))
         {
-            do
+            for (var quiet = 0; quiet < 4; quiet++)
             {
-                db.DeleteAll<UserLogin>();
-                db.DeleteAll<OrganizationDB>();
-                await Task.Delay(300);
+                if (db.Table<UserLogin>().Count() + db.Table<OrganizationDB>().Count() > 0)
+                {
+                    db.DeleteAll<UserLogin>();
+                    db.DeleteAll<OrganizationDB>();
+                    quiet = -1;
+                }
+                await Task.Delay(250);
             }
-            while (db.Table<UserLogin>().Count() > 0);
         }
         Phone.Settings.Clear();
         Phone.Answers.Clear();
@@ -57,6 +65,21 @@ public static class Host
         Phone.Show(window);
         return window;
     }
+
+    /// <summary>
+    /// The start's login page, once its feature refresh has saved the portal names on an acme
+    /// enrollment saved with release v2's names, so no older copy is written after the test acts.
+    /// </summary>
+    public static async Task<(Window, LoginPage, LoginViewModel)> OpenLogin()
+    {
+        var window = Start();
+        var login = Assert.IsType<LoginPage>(window.Top());
+        await Until(() => login.BindingContext is LoginViewModel, "the login page appeared");
+        await Refreshed();
+        return (window, login, (LoginViewModel)login.BindingContext);
+    }
+
+    public static Task Refreshed() => Until(() => App.Database.GetCurrentUser()?.WEB_APP == "parentportal", "the features refreshed");
 
     public static Page Top(this Window window) => window.Page.Navigation.NavigationStack.Last();
 

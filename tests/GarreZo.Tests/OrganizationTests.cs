@@ -134,7 +134,7 @@ public class OrganizationTests
 
         Application.Current.SendOnAppLinkRequestReceived(new Uri("https://www.tracker.example/parentportal/?app=acme:us"));
         await Host.Until(() => window.Top() is LoginPage && window.Page.Navigation.NavigationStack.Count == 1, "the saved code's login alone");
-        await Host.Until(() => App.Database.GetCurrentUser().WEB_APP == "parentportal", "its features refreshed");
+        await Host.Refreshed();
         Assert.Equal(saved.pk_id, App.Database.GetCurrentUser().pk_id);
 
         Application.Current.SendOnAppLinkRequestReceived(new Uri("https://www.tracker.example/parentportal/?app=unknown:us"));

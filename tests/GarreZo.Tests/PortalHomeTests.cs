@@ -13,9 +13,10 @@ public class PortalHomeTests
 {
     static async Task<(Window, HomeWebPage)> OpenHome()
     {
-        await Host.Enrollment("acme", current: true).SignedIn("ann@example.com", "Secret-1");
+        await Host.Enrollment("acme", current: true, release: "v2").SignedIn("ann@example.com", "Secret-1");
         Utils.RedirectURL = "home";
         var window = Host.Start();
+        await Host.Refreshed();
         var home = new HomeWebPage();
         await window.Page.Navigation.PushAsync(home);
         return (window, home);
@@ -127,8 +128,8 @@ public class PortalHomeTests
     public async Task A_notification_for_the_current_organization_reaches_the_portal_and_a_tapped_one_for_another_or_with_none_current_opens_its_login()
     {
         await Host.Reset();
-        var other = Host.Enrollment("kc-indy", current: false, release: "v2");
         var (window, home) = await OpenHome();
+        var other = Host.Enrollment("kc-indy", current: false, release: "v2");
 
         App.OnNotificationReceived(new Dictionary<string, string> { ["Application"] = " ACME ", ["Title"] = "Field trip" });
         await Host.Until(() => Phone.WebView.Scripts.Contains("window.recievedNativeNotification({\"Application\":\" ACME \",\"Title\":\"Field trip\"});"), "the notification in the portal");

@@ -12,14 +12,6 @@ public class SettingsTests
 {
     static bool Themed<T>() => Application.Current.Resources.MergedDictionaries.OfType<T>().Any();
 
-    static async Task<(Window, LoginPage)> OpenLogin()
-    {
-        var window = Host.Start();
-        var login = Assert.IsType<LoginPage>(window.Top());
-        await Host.Until(() => login.BindingContext is LoginViewModel, "the login page appeared");
-        return (window, login);
-    }
-
     [Fact]
     public async Task A_language_choice_changes_every_text_and_is_kept_for_the_next_start_and_the_enrollment()
     {
@@ -29,20 +21,20 @@ public class SettingsTests
         Assert.Equal("Escanear código QR", intro.Find<Button>().Text);
         Assert.Equal("Bienvenido", Host.Start().Top().Find<Label>().Text);
 
-        Host.Enrollment("acme", current: true);
-        var (_, login) = await OpenLogin();
+        Host.Enrollment("acme", current: true, release: "v2");
+        var (_, login, _) = await Host.OpenLogin();
         var signIn = login.Find<Button>(b => b.Text == "Sign in");
         login.Find<RadioButton>(r => (string)r.Content == "Español").IsChecked = true;
         Assert.Equal("Iniciar sesión", signIn.Text);
-        Assert.Equal("es", App.Database.GetCurrentUser().Language);
+        Assert.Equal(("es", "parentportal"), (App.Database.GetCurrentUser().Language, App.Database.GetCurrentUser().WEB_APP));
     }
 
     [Fact]
     public async Task The_overlays_font_size_and_theme_apply_app_wide_and_are_kept_with_the_user_and_cancel_only_hides()
     {
         await Host.Reset();
-        Host.Enrollment("acme", current: true);
-        var (window, login) = await OpenLogin();
+        Host.Enrollment("acme", current: true, release: "v2");
+        var (window, login, _) = await Host.OpenLogin();
         var vm = (LoginViewModel)login.BindingContext;
         var overlay = login.Find<Switch>().Parent.Parent;
 
@@ -59,7 +51,7 @@ public class SettingsTests
         Assert.Equal(19, login.Find<Entry>().FontSize);
         await Host.Until(Themed<DarkTheme>, "the dark dictionary");
         var kept = JsonConvert.DeserializeObject<AccessibilitySettings>(App.Database.GetCurrentUser().AccessibilitySettingsJson);
-        Assert.Equal(("large-font", true), (kept.fontSize, kept.theme));
+        Assert.Equal(("large-font", true, "parentportal"), (kept.fontSize, kept.theme, App.Database.GetCurrentUser().WEB_APP));
 
         var organizations = new OrganizationsPage(null, null);
         await window.Page.Navigation.PushAsync(organizations);

@@ -8,21 +8,12 @@ namespace GarreZo.Tests;
 /// <summary>Sign in with the password (job 6) and with a fingerprint (job 7).</summary>
 public class SignInTests
 {
-    static async Task<(Window, LoginPage, LoginViewModel)> OpenLogin()
-    {
-        var window = Host.Start();
-        var login = Assert.IsType<LoginPage>(window.Top());
-        await Host.Until(() => login.BindingContext is LoginViewModel, "the login page appeared");
-        return (window, login, (LoginViewModel)login.BindingContext);
-    }
-
     [Fact]
     public async Task Password_sign_in_opens_the_portal_signed_in_with_the_refreshed_names_and_shows_the_servers_refusal()
     {
         await Host.Reset();
         Host.Enrollment("acme", current: true, release: "v2");
-        var (window, login, vm) = await OpenLogin();
-        await Host.Until(() => App.Database.GetCurrentUser().WEB_APP == "parentportal", "the features refreshed");
+        var (window, login, vm) = await Host.OpenLogin();
         login.FindByName<Button>("btnNotification").Click();
         await Host.Until(() => vm.ShowMessages, "the messages panel open");
         login.FindByName<Grid>("viewMessage").Find<ImageButton>().Tap();
@@ -56,9 +47,9 @@ public class SignInTests
     public async Task Fingerprint_is_offered_once_after_a_password_sign_in_then_signs_in_and_a_cancel_stays()
     {
         await Host.Reset();
-        Host.Enrollment("acme", current: true);
+        Host.Enrollment("acme", current: true, release: "v2");
         Phone.Fingerprint.Enrolled = true;
-        var (window, login, vm) = await OpenLogin();
+        var (window, login, vm) = await Host.OpenLogin();
         Assert.Equal(0, Phone.Fingerprint.Asked);
         login.Find<Entry>(e => !e.IsPassword).Text = "ann@example.com";
         login.Find<Entry>(e => e.IsPassword).Text = "Secret-1";
@@ -76,7 +67,7 @@ public class SignInTests
         Assert.Single(Phone.Screen, line => line.EndsWith(Utils.GetText("login.biometric_question")));
 
         Phone.Fingerprint.Next = Finger.Cancel;
-        (window, login, _) = await OpenLogin();
+        (window, login, _) = await Host.OpenLogin();
         await Host.Until(() => Phone.Fingerprint.Asked == 2, "the fingerprint asked for");
         Assert.True(Utils.BiometricCancelledByUser);
         Assert.Same(login, window.Top());
@@ -86,8 +77,8 @@ public class SignInTests
     public async Task Forgot_password_opens_the_portal_signed_out_and_back_returns_to_the_login()
     {
         await Host.Reset();
-        Host.Enrollment("acme", current: true);
-        var (window, login, vm) = await OpenLogin();
+        Host.Enrollment("acme", current: true, release: "v2");
+        var (window, login, vm) = await Host.OpenLogin();
         login.Find<Button>(b => b.Text == vm.ForgotPasswordText).Click();
         await Host.Until(() => window.Top() is HomeWebPage, "the portal");
         var home = (HomeWebPage)window.Top();
@@ -103,9 +94,9 @@ public class SignInTests
     {
         await Host.Reset();
         Utils.SetSharedPreference("CountryCode", "ca");
-        Host.Enrollment("acme", current: true);
+        Host.Enrollment("acme", current: true, release: "v2");
         Utils.SetSharedPreference("CountryCode", "us");
-        var (window, login, _) = await OpenLogin();
+        var (window, login, _) = await Host.OpenLogin();
 
         login.FindByName<Button>("orgPageButton").Click();
         await Host.Until(() => window.Top() is OrganizationsPage, "the organizations page");
