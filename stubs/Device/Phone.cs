@@ -2,6 +2,7 @@
 // thread, storage, settings, network, camera, fingerprint sensor, the screen with its user, and the
 // web view's side of the portal's script bridge. The host (example/, tests/) starts it before the
 // app's MauiProgram builds, as Android would be there first.
+using System.Collections.Concurrent;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Animations;
@@ -22,8 +23,8 @@ public static class Phone
     /// <summary>What the user will answer next, in order; with none left, a dialog is cancelled.</summary>
     public static Queue<string> Answers { get; } = new();
     /// <summary>Each alert, prompt, action sheet and toast as it appeared on the screen.</summary>
-    public static List<string> Screen { get; } = new();
-    public static List<string> Opened { get; } = new();
+    public static ConcurrentQueue<string> Screen { get; } = new();
+    public static ConcurrentQueue<string> Opened { get; } = new();
     public static Camera Camera { get; } = new();
     public static FingerprintSensor Fingerprint { get; } = new();
     public static PortalWebView WebView { get; } = new();
@@ -96,7 +97,7 @@ public static class Phone
 
     public static void Toast(string text)
     {
-        Screen.Add(text);
+        Screen.Enqueue(text);
         Console.WriteLine($"[toast] {text}");
     }
 
@@ -119,16 +120,16 @@ public class ScreenUser : DispatchProxy
         switch (args?.Length > 1 ? args[1] : null)
         {
             case AlertArguments alert:
-                Phone.Screen.Add($"{alert.Title}|{alert.Message}");
+                Phone.Screen.Enqueue($"{alert.Title}|{alert.Message}");
                 var answer = Phone.Answer();
                 alert.SetResult(answer != null && answer == alert.Accept);
                 break;
             case PromptArguments prompt:
-                Phone.Screen.Add($"{prompt.Title}|{prompt.Message}");
+                Phone.Screen.Enqueue($"{prompt.Title}|{prompt.Message}");
                 prompt.SetResult(Phone.Answer());
                 break;
             case ActionSheetArguments sheet:
-                Phone.Screen.Add($"{sheet.Title}|{string.Join(",", sheet.Buttons)}");
+                Phone.Screen.Enqueue($"{sheet.Title}|{string.Join(",", sheet.Buttons)}");
                 sheet.SetResult(Phone.Answer() ?? sheet.Cancel);
                 break;
         }
@@ -165,7 +166,7 @@ public class FingerprintSensor
 /// </summary>
 public class PortalWebView
 {
-    public List<string> Scripts { get; } = new();
+    public ConcurrentQueue<string> Scripts { get; } = new();
     public Microsoft.Maui.Controls.WebView Current { get; private set; }
 
     internal void Attach(Microsoft.Maui.Controls.WebView view)
@@ -176,7 +177,7 @@ public class PortalWebView
         Current = view;
         request.AddEventHandler(view, new EventHandler<EvaluateJavaScriptAsyncRequest>((_, e) =>
         {
-            Scripts.Add(e.Script);
+            Scripts.Enqueue(e.Script);
             e.SetResult(null);
         }));
     }
@@ -358,7 +359,7 @@ class Essentials : IVersionTracking, IDeviceInfo, IConnectivity, IFileSystem, IM
 
     static Task<bool> Open(string what)
     {
-        Phone.Opened.Add(what);
+        Phone.Opened.Enqueue(what);
         return Task.FromResult(true);
     }
 
@@ -368,7 +369,7 @@ class Essentials : IVersionTracking, IDeviceInfo, IConnectivity, IFileSystem, IM
     string IAppInfo.VersionString => CurrentVersion;
     System.Version IAppInfo.Version => new(1, 0);
     public string BuildString => CurrentBuild;
-    public void ShowSettingsUI() => Phone.Opened.Add("settings");
+    public void ShowSettingsUI() => Phone.Opened.Enqueue("settings");
     public AppTheme RequestedTheme => Phone.Theme;
     public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
     public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;

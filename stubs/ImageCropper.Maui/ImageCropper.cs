@@ -12,7 +12,7 @@ namespace ImageCropper.Maui
 
         public void Show(Page page, string imageFile)
         {
-            Phone.Screen.Add($"crop|{imageFile}");
+            Phone.Screen.Enqueue($"crop|{imageFile}");
             var answer = Phone.Answers.Count > 0 ? Phone.Answers.Dequeue() : "";
             using var image = SKBitmap.Decode(imageFile);
             var crop = answer.Split(',') is { Length: 4 } edges

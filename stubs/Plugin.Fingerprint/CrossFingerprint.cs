@@ -57,7 +57,7 @@ namespace Plugin.Fingerprint
 
         public Task<FingerprintAuthenticationResult> AuthenticateAsync(AuthenticationRequestConfiguration authRequestConfig, CancellationToken cancellationToken = default)
         {
-            Phone.Screen.Add($"{authRequestConfig.Title}|{authRequestConfig.Reason}");
+            Phone.Screen.Enqueue($"{authRequestConfig.Title}|{authRequestConfig.Reason}");
             Phone.Fingerprint.Asked++;
             var status = !Phone.Fingerprint.Enrolled ? FingerprintAuthenticationResultStatus.NotAvailable : Phone.Fingerprint.Next switch
             {
