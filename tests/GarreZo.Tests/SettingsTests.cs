@@ -26,7 +26,8 @@ public class SettingsTests
         var signIn = login.Find<Button>(b => b.Text == "Sign in");
         login.Find<RadioButton>(r => (string)r.Content == "Español").IsChecked = true;
         Assert.Equal("Iniciar sesión", signIn.Text);
-        Assert.Equal(("es", "parentportal"), (App.Database.GetCurrentUser().Language, App.Database.GetCurrentUser().WEB_APP));
+        var user = App.Database.GetCurrentUser();
+        Assert.Equal(("es", "parentportal"), (user.Language, user.WEB_APP));
     }
 
     [Fact]
@@ -50,8 +51,9 @@ public class SettingsTests
         overlay.Find<Button>(b => b.Text == vm.OkText).Click();
         Assert.Equal(19, login.Find<Entry>().FontSize);
         await Host.Until(Themed<DarkTheme>, "the dark dictionary");
-        var kept = JsonConvert.DeserializeObject<AccessibilitySettings>(App.Database.GetCurrentUser().AccessibilitySettingsJson);
-        Assert.Equal(("large-font", true, "parentportal"), (kept.fontSize, kept.theme, App.Database.GetCurrentUser().WEB_APP));
+        var user = App.Database.GetCurrentUser();
+        var kept = JsonConvert.DeserializeObject<AccessibilitySettings>(user.AccessibilitySettingsJson);
+        Assert.Equal(("large-font", true, "parentportal"), (kept.fontSize, kept.theme, user.WEB_APP));
 
         var organizations = new OrganizationsPage(null, null);
         await window.Page.Navigation.PushAsync(organizations);
