@@ -58,7 +58,7 @@ namespace GarreZo.Platforms.Android.Handlers
                         Directory.CreateDirectory(directory);
                     }
 
-                    request.SetDestinationInExternalFilesDir(global::Android.App.Application.Context, FileSystem.AppDataDirectory, "download");
+                    request.SetDestinationInExternalFilesDir(global::Android.App.Application.Context, global::Android.OS.Environment.DirectoryDownloads, URLUtil.GuessFileName(url, contentDisposition, mimetype));
                     DownloadManager downloadManager = (DownloadManager)global::Android.App.Application.Context.GetSystemService(Context.DownloadService);
                     downloadManager.Enqueue(request);
                 }

@@ -26,7 +26,7 @@ namespace GarreZo.Platforms.Android.Handlers
         /// Mirrors the script passed to the web view client in CreatePlatformView; a change in one
         /// needs the same change in the other.
         /// </summary>
-        private const string JAVASCRIPT_FUNCTION = "function InvokeJSFunction(text) {Xamarin.InvokeJSFunction(text); }\r\n        \r\n        function documentScanned(base64Data,id) {\r\n                \r\n                 try{\r\n                    var contentType = 'application/pdf';\r\n                    var sliceSize = 1024;\r\n                    var byteCharacters = atob(base64Data);\r\n                    var bytesLength = byteCharacters.length;\r\n                    var slicesCount = Math.ceil(bytesLength / sliceSize);\r\n                    var byteArrays = new Array(slicesCount);\r\n\r\n                    for (var sliceIndex = 0; sliceIndex < slicesCount; ++sliceIndex) {\r\n                        var begin = sliceIndex * sliceSize;\r\n                        var end = Math.min(begin + sliceSize, bytesLength);\r\n\r\n                        var bytes = new Array(end - begin);\r\n                        for (var offset = begin, i = 0; offset < end; ++i, ++offset) {\r\n                            bytes[i] = byteCharacters[offset].charCodeAt(0);\r\n                        }\r\n                        byteArrays[sliceIndex] = new Uint8Array(bytes);\r\n                    }\r\n                    var urlBlob = window.URL.createObjectURL(new Blob(byteArrays, { type: contentType }));\r\n                        document.getElementById(id).name=urlBlob;\r\n                        document.getElementById(id).click();\r\n                    }catch(err){alert(err.Message);}\r\n                }\r\n                ";
+        private const string JAVASCRIPT_FUNCTION = "function InvokeJSFunction(text) {Xamarin.InvokeJSFunction(text); }\r\n        \r\n        function documentScanned(base64Data,id) {\r\n                \r\n                 try{\r\n                    var contentType = 'application/pdf';\r\n                    var sliceSize = 1024;\r\n                    var byteCharacters = atob(base64Data);\r\n                    var bytesLength = byteCharacters.length;\r\n                    var slicesCount = Math.ceil(bytesLength / sliceSize);\r\n                    var byteArrays = new Array(slicesCount);\r\n\r\n                    for (var sliceIndex = 0; sliceIndex < slicesCount; ++sliceIndex) {\r\n                        var begin = sliceIndex * sliceSize;\r\n                        var end = Math.min(begin + sliceSize, bytesLength);\r\n\r\n                        var bytes = new Array(end - begin);\r\n                        for (var offset = begin, i = 0; offset < end; ++i, ++offset) {\r\n                            bytes[i] = byteCharacters[offset].charCodeAt(0);\r\n                        }\r\n                        byteArrays[sliceIndex] = new Uint8Array(bytes);\r\n                    }\r\n                    var urlBlob = window.URL.createObjectURL(new Blob(byteArrays, { type: contentType }));\r\n                        document.getElementById(id).name=urlBlob;\r\n                        document.getElementById(id).click();\r\n                    }catch(err){alert(err.message);}\r\n                }\r\n                ";
         private JSBridge jsBridgeHandler;
         /// <summary>
         /// Static, so every handler instance shares the context captured by the most recently
@@ -88,7 +88,7 @@ namespace GarreZo.Platforms.Android.Handlers
                     var urlBlob = window.URL.createObjectURL(new Blob(byteArrays, { type: contentType }));
                         document.getElementById(id).name=urlBlob;
                         document.getElementById(id).click();
-                    }catch(err){alert(err.Message);}
+                    }catch(err){alert(err.message);}
                 }
                 "));
                 // The page calls this object as "Xamarin", which InvokeJSFunction in the injected
@@ -187,6 +187,7 @@ namespace GarreZo.Platforms.Android.Handlers
 
         protected override void DisconnectHandler(WebView platformView)
         {
+            VirtualView.RequestEvaluateJavaScript -= VirtualView_RequestEvaluateJavaScript;
             base.DisconnectHandler(platformView);
 
             jsBridgeHandler?.Dispose();

@@ -98,7 +98,7 @@ namespace GarreZo.Platforms.Android.Handlers
             // save the file into local storage
             var newFile = Path.Combine(FileSystem.CacheDirectory, photo.FileName);
             using (var stream = await photo.OpenReadAsync())
-            using (var newStream = System.IO.File.OpenWrite(newFile))
+            using (var newStream = System.IO.File.Create(newFile))
                 await stream.CopyToAsync(newStream);
 
             _photoPath = newFile;
@@ -123,6 +123,7 @@ namespace GarreZo.Platforms.Android.Handlers
             catch (Exception ex)
             {
                 Console.WriteLine("CapturePhotoAsync THREW: " + ex.Message);
+                filePathCallback.OnReceiveValue(null);
             }
         }
 
@@ -140,6 +141,7 @@ namespace GarreZo.Platforms.Android.Handlers
             catch (Exception ex)
             {
                 Console.WriteLine("PickPhotoAsync THREW: " + ex.Message);
+                filePathCallback.OnReceiveValue(null);
             }
         }
     }

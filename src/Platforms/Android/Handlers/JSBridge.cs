@@ -80,7 +80,7 @@ namespace GarreZo.Platforms.Android.Handlers
             return (value ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
-        public static void convertBase64stringToPdfAndStoreIt(string base64String, string mimetype, string filename)
+        public static async void convertBase64stringToPdfAndStoreIt(string base64String, string mimetype, string filename)
         {
             try
             {
@@ -102,7 +102,7 @@ namespace GarreZo.Platforms.Android.Handlers
 
                 System.IO.File.WriteAllBytes(filePath, pdfAsBytes);
 
-                Microsoft.Maui.ApplicationModel.Launcher.OpenAsync(new Microsoft.Maui.ApplicationModel.OpenFileRequest
+                await Microsoft.Maui.ApplicationModel.Launcher.OpenAsync(new Microsoft.Maui.ApplicationModel.OpenFileRequest
                 {
                     File = new Microsoft.Maui.Storage.ReadOnlyFile(filePath)
                 });

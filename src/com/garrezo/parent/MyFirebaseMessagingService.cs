@@ -54,9 +54,9 @@ namespace com.garrezo.parent
                 pendingIntentFlags |= PendingIntentFlags.Immutable;
             }
             
-            // Request code 0 with UpdateCurrent means every notification shares one PendingIntent,
-            // whose extras are replaced by the most recent message's data.
-            var pendingIntent = PendingIntent.GetActivity(this, 0, intent, pendingIntentFlags);
+            // A request code of its own gives each notification its own PendingIntent, so a tap
+            // opens the app with that notification's data.
+            var pendingIntent = PendingIntent.GetActivity(this, Random.Shared.Next(), intent, pendingIntentFlags);
             
             // For simplicity, we will manually initialize the channel here
             var channelId = PackageName + ".general";
