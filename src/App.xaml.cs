@@ -382,7 +382,7 @@ namespace GarreZo
 
         private async void LoadTheme()
         {
-            await Task.Run(() =>
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 AppTheme? currentTheme = Current.RequestedTheme;
                 if (currentTheme == AppTheme.Dark)

@@ -22,8 +22,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace GarreZo.Common
 {
     /// <summary>
-    /// Uses one shared HttpClient, so the Authorization and Accept-Language defaults set here carry
-    /// over to every later call.
+    /// Uses one shared HttpClient, so the Authorization default set here carries over to every later
+    /// call; Accept-Language is replaced on each call.
     /// </summary>
     public class  HTTP
     {
@@ -34,6 +34,7 @@ namespace GarreZo.Common
             if (user != null)
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", user?.access_token);
 
+            client.DefaultRequestHeaders.Remove("Accept-Language");
             client.DefaultRequestHeaders.Add("Accept-Language", Utils.LanguageCode);
 
             HttpResponseMessage response;

@@ -63,7 +63,7 @@ public class Utils
                 try
                 {
                     UserLogin user = App.Database.GetCurrentUser();
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     Uri uri = new Uri($"{App.API_URL}/{App.API_CUST}/{(user == null ? "demo" : user.CompanyCode)}/errorlog");
                     JObject data = new JObject()
                     {
@@ -81,10 +81,8 @@ public class Utils
                                                             encoding: Encoding.UTF8,
                                                             mediaType: "application/json");
 
-                    var response = client.PostAsync(uri, content).Result;
+                    using var response = client.PostAsync(uri, content).Result;
                     var responseJsonString = response.Content.ReadAsStringAsync().Result;
-                    client.Dispose();
-                    response.Dispose();
                 }
                 catch (Exception ex)
                 {

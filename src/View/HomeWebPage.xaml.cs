@@ -70,7 +70,7 @@ public partial class HomeWebPage : ContentPage
 
             // The accessibility JSON is URL-encoded because raw JSON holds characters such as ';'
             // and ',' that would break the Set-Cookie string built in SetCookiesForPlatform.
-            var encodedAccessibilitySettings = HttpUtility.UrlEncode(user.AccessibilitySettingsJson);
+            var encodedAccessibilitySettings = HttpUtility.UrlEncode(user?.AccessibilitySettingsJson);
             var cookieContainer = new CookieContainer();
             // All cookies are scoped to BASE_URL with Path "/", so every page under the portal
             // host receives them. Each one expires one day after the page is built.
@@ -196,7 +196,7 @@ public partial class HomeWebPage : ContentPage
             await webView.EvaluateJavaScriptAsync($"window.recievedNativeNotification({attr});");
             await webView.EvaluateJavaScriptAsync($"window.recievedNativeMessage && window.recievedNativeMessage({attr});");
         }
-        catch (Exception e) {  }
+        catch (Exception e) { Utils.LogError("NotificationRecieved", e); }
         
     }
 
@@ -459,18 +459,16 @@ public partial class HomeWebPage : ContentPage
     public async Task SendPdfToWebView()
     {
         string jsFunction;
-        // This blocks the calling (UI) thread for two seconds before the PDF is read, and
-        // ReadAllBytesAsync(...).Result blocks again while the file loads.
-        Thread.Sleep(2000);
+        // Waits two seconds before the PDF is read, without holding the UI thread.
+        await Task.Delay(2000);
         try
         {
             var pdfPath = Utils.PDF_PATH;
-            var data = File.ReadAllBytesAsync(pdfPath).Result;
+            var data = await File.ReadAllBytesAsync(pdfPath);
             string base64String = Convert.ToBase64String(data);
-            // This overwrites the field with its own third segment. A second scan without a new
-            // SCAN_DOCUMENT action splits that shorter value and throws.
-            SCAN_DOCUMENT_ACTION = SCAN_DOCUMENT_ACTION.Split("#")[2];
-            jsFunction = "documentScanned(\"" + base64String + "\",\"" + SCAN_DOCUMENT_ACTION + "\");";
+            // The field keeps the whole action, so a retry from OnAppearing finds the id again.
+            var documentId = SCAN_DOCUMENT_ACTION.Split("#")[2];
+            jsFunction = "documentScanned(\"" + base64String + "\",\"" + documentId + "\");";
             await Microsoft.Maui.Controls.Application.Current.Dispatcher.DispatchAsync(async () =>
             {
                 await webView.EvaluateJavaScriptAsync(jsFunction);
@@ -520,6 +518,9 @@ public partial class HomeWebPage : ContentPage
             // The flag is set before navigation, so LOGOUT, SESSIONOUT and network errors arriving
             // together push LoginPage only once.
             loggedOut = true;
+#if ANDROID
+            EZWebViewHandler.NetworkErrorOccurred -= ShowNetworkErrorView;
+#endif
 
             await Navigation.PushAsync(new LoginPage(autologin, false));
             var pagesToRemove = Navigation.NavigationStack.ToList();
@@ -554,7 +555,7 @@ public partial class HomeWebPage : ContentPage
             {
            
                 var url = App.API_URL + $"/{App.API_DEM}/{user.CompanyCode}/adults?AdultID=0&IncludeOtherContacts=false";
-                var response = http.GET(url, user);
+                using var response = http.GET(url, user);
                 var json = response.Content.ReadAsStringAsync().Result;
                 var arr = Newtonsoft.Json.Linq.JArray.Parse(json);
                 string adultId = "";
@@ -570,7 +571,6 @@ public partial class HomeWebPage : ContentPage
                         break;
                     }
                 }
-                response.Dispose();
                 user.adultID = adultId;
                 Utils.AdultID = adultId;
                 App.Database.InsertOrUpdateUserLogin(user);

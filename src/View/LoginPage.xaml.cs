@@ -28,7 +28,7 @@ namespace GarreZo.View
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LoginPage : ContentPage
     {
-        private string ANDROID_ASSET_PREFIX = "file:///android.asset/";
+        private string ANDROID_ASSET_PREFIX = "file:///android_asset/";
         private LoginViewModel viewModel;
         private bool autoLogin = true;
         private bool fromNotificationClick;

@@ -114,8 +114,8 @@ public partial class QRCodeScanPage : ContentPage
             // RawValue can be null; fall back to an empty string so the RawBytes check below can
             // run.
             var code = result.RawValue ?? string.Empty;
-            // The busy overlay is raised for any non-null result, even one that turns out empty;
-            // OnDisappearing clears it.
+            // The busy overlay is raised for any non-null result, and cleared again when it turns
+            // out empty.
             viewModel.IsBusy = true;
 
             // Thử fallback RawBytes nếu RawValue rỗng
@@ -135,6 +135,8 @@ public partial class QRCodeScanPage : ContentPage
                 Camera.IsEnabled = false;
                 await viewModel.OnScanAsync(code);
             }
+            else
+                viewModel.IsBusy = false;
         }
     }
 }

@@ -159,13 +159,12 @@ namespace GarreZo.ViewModels
                     var fileResultPath = cameraResponse.FullPath;
                     // A cancelled picker gives a null result. The line above already reads
                     // FullPath from it, so a cancel ends in the general catch.
-                    Stream? imageStream = await cameraResponse?.OpenReadAsync();
+                    await using Stream? imageStream = await cameraResponse?.OpenReadAsync();
                     if (imageStream != null && imageStream != Stream.Null)
                     {
-                        // The picked file is copied into app data under its own file name.
-                        // CreateNew throws when that name already exists, and the general catch
-                        // handles that case.
-                        var tempFile = Path.Combine(FileSystem.Current.AppDataDirectory, cameraResponse?.FileName);
+                        // The picked file is copied into app data under a new name ending in its
+                        // own, so picking the same photo again adds another page.
+                        var tempFile = Path.Combine(FileSystem.Current.AppDataDirectory, $"{Guid.NewGuid():N}-{cameraResponse?.FileName}");
                         using (FileStream fileStream = new FileStream(tempFile, FileMode.CreateNew))
                         {
                             await imageStream!.CopyToAsync(fileStream).ConfigureAwait(false);
@@ -338,6 +337,8 @@ namespace GarreZo.ViewModels
                                 // becomes zero.
                                 var resized2 = new SKImageInfo(bitmap.Width / resize, bitmap.Height / resize);
                                 using var resizedBitmap2 = bitmap.Resize(resized2, quality);
+                                if (bitmap != skBitmap)
+                                    bitmap.Dispose();
 
                                 // begin a new page
                                 using SKCanvas canvas = document.BeginPage(resizedBitmap2.Width, resizedBitmap2.Height);

@@ -521,9 +521,9 @@ namespace GarreZo.ViewModels
                                     {
                                         item.programName = item.applicationName;
                                     }
-                                    // Unlike ExecuteLoadProgramsCommand, a program with a null
-                                    // state throws here.
-                                    if (item.state.Equals(v.state))
+                                    // As in ExecuteLoadProgramsCommand, programs with a null
+                                    // state are grouped together.
+                                    if (item.state == v.state)
                                     {
                                         v.programs.Add(item);
                                     }

@@ -91,6 +91,8 @@ namespace GarreZo.ViewModels
                     // "acme" gives country us.
                     CompanyCode = QRcodeText.Split(':')[0].ToLower();
                 }
+                else
+                    return;
 
                 string countryCode = QRcodeText.Split(':').Length > 1 ? QRcodeText.Split(':')[1].ToLower() : "us";
                 Utils.SetSharedPreference("CountryCode", countryCode);

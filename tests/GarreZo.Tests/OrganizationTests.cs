@@ -85,9 +85,10 @@ public class OrganizationTests
         var window = Host.Start();
         var page = await Push(window, new OrganizationsPage("kidscorp", null));
         var vm = (OrganizationsViewModel)page.BindingContext;
-        await Host.Until(() => vm.IsStateLoaded && vm.Programs.Count == 2, "the programs by state");
+        await Host.Until(() => vm.IsStateLoaded && vm.Programs.Count == 3, "the programs by state");
         Assert.Equal(new[] { "Indianapolis North" }, vm.Programs.Single(s => s.state == "IN").programs.Select(p => p.programName));
         Assert.Equal(new[] { "Dayton East", "Columbus" }, vm.Programs.Single(s => s.state == "OH").programs.Select(p => p.programName));
+        Assert.Equal(new[] { "Online Club" }, vm.Programs.Single(s => s.state == null).programs.Select(p => p.programName));
 
         page.Find<Label>(l => l.Text == "Dayton East").Tap();
         await Host.Until(() => vm.IsEnrollDialogeVisible, "the enroll dialog of the tapped program");

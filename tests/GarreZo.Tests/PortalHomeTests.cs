@@ -97,6 +97,17 @@ public class PortalHomeTests
         Assert.Equal("%PDF", Encoding.ASCII.GetString(Convert.FromBase64String(parts[1]), 0, 4));
         Assert.Equal("consent-form", parts[3]);
         Assert.Null(Utils.PDF_PATH);
+
+        // Left with its document, the scanner gives way to the portal at once; the document follows.
+        Phone.WebView.Send("SCAN_DOCUMENT#5#second");
+        await Host.Until(() => window.Top() is DocScanPage, "the second scan");
+        vm = (DocScanViewModel)window.Top().BindingContext;
+        vm.AddItem(new ScannedDoc(Photo(SKColors.Green)));
+        vm.GenerateDocument(SKFilterQuality.High);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        await window.Page.Navigation.PopAsync();
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(1), $"the portal shown after {watch.Elapsed}");
+        await Host.Until(() => Phone.WebView.Scripts.Any(s => s.EndsWith("\"second\");")), "the second document sent");
     }
 
     [Fact]

@@ -30,6 +30,18 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task A_reused_http_client_asks_in_the_current_language_only()
+    {
+        await Host.Reset();
+        var http = new HTTP();
+        Utils.LanguageCode = "es";
+        http.GET($"{Utils.GetAPI_URL("")}/Customer/acme/feature", null).Dispose();
+        Utils.LanguageCode = "en";
+        using var response = http.GET($"{Utils.GetAPI_URL("")}/Customer/acme/feature", null);
+        Assert.Equal("en", Assert.Single(response.RequestMessage.Headers.AcceptLanguage).Value);
+    }
+
+    [Fact]
     public async Task Device_registration_is_kept_for_a_signed_in_user_and_refused_without_a_valid_token()
     {
         await Host.Reset();

@@ -87,6 +87,15 @@ public class SignInTests
 
         home.SendBackButtonPressed();
         await Host.Until(() => window.Top() == login, "back on the login");
+
+        // With its enrollment deleted meanwhile, the portal still opens.
+        login.FindByName<Button>("orgPageButton").Click();
+        await Host.Until(() => window.Top() is OrganizationsPage { BindingContext: OrganizationsViewModel { Items.Count: 1 } }, "the saved enrollment");
+        var organizations = (OrganizationsViewModel)window.Top().BindingContext;
+        organizations.DeleteTapped.Execute(organizations.Items[0]);
+        await window.Page.Navigation.PopAsync();
+        login.Find<Button>(b => b.Text == vm.ForgotPasswordText).Click();
+        await Host.Until(() => window.Top() is HomeWebPage { BindingContext: WebPageViewModel { Source: not null } }, "the portal loading with no enrollment");
     }
 
     [Fact]
