@@ -171,7 +171,6 @@ namespace GarreZo.ViewModels
                             await imageStream.FlushAsync().ConfigureAwait(false);
                         }
                         fileResultPath = tempFile;
-                        await imageStream.DisposeAsync().ConfigureAwait(false);
                     }
                     // On Android the picker's own file is deleted after the copy, so only the copy
                     // in app data remains.

@@ -34,10 +34,11 @@ public class PortalTests
     {
         await Host.Reset();
         var http = new HTTP();
+        var url = $"{Utils.GetAPI_URL("")}/Customer/acme/feature";
         Utils.LanguageCode = "es";
-        http.GET($"{Utils.GetAPI_URL("")}/Customer/acme/feature", null).Dispose();
+        http.GET(url, null).Dispose();
         Utils.LanguageCode = "en";
-        using var response = http.GET($"{Utils.GetAPI_URL("")}/Customer/acme/feature", null);
+        using var response = http.GET(url, null);
         Assert.Equal("en", Assert.Single(response.RequestMessage.Headers.AcceptLanguage).Value);
     }
 
