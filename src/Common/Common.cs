@@ -44,8 +44,6 @@ namespace GarreZo.Common
             // wrapped in AggregateException.
             response = client.GetAsync(Http_URL).Result;
 
-            var code = response.StatusCode;
-
             return response;
         }
 
@@ -91,9 +89,8 @@ namespace GarreZo.Common
                 throw new ArgumentNullException(nameof(endpoint), "Endpoint cannot be null or empty.");
             }
 
-            var fullUrl = endpoint ?? "";
             // There is no BaseAddress, so the endpoint must be an absolute URL or SendAsync fails.
-            var request = new HttpRequestMessage(method, fullUrl);
+            var request = new HttpRequestMessage(method, endpoint);
 
             // Add Accept-Language header
             request.Headers.TryAddWithoutValidation("Accept-Language", Utils.LanguageCode);
@@ -174,7 +171,6 @@ namespace GarreZo.Common
                 // If the API returns null bytes, strip them using `Replace`
                 content = content?.Replace("\0", string.Empty);
 
-                var apiTime = stopwatch.Elapsed;
                 T result = default(T);
 
                 // Non-success statuses don't throw. Callers get default(T) with the raw body and

@@ -76,7 +76,6 @@ public class Utils
                         { "Source", "NativeParentApp - v" + VersionTracking.CurrentVersion  },
                         { "StackTrace", e.Message + " -> " + e.StackTrace  },   // error details
                     };
-                    string json = data.ToString();
                     var content = new StringContent(data.ToString(),
                                                             encoding: Encoding.UTF8,
                                                             mediaType: "application/json");
@@ -183,9 +182,9 @@ public class Utils
 
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                using (CryptoStream cryptoStream = new CryptoStream((Stream)memoryStream, encryptor, CryptoStreamMode.Write))
+                using (CryptoStream cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
                 {
-                    using (StreamWriter streamWriter = new StreamWriter((Stream)cryptoStream))
+                    using (StreamWriter streamWriter = new StreamWriter(cryptoStream))
                     {
                         streamWriter.Write(plainText);
                     }
@@ -211,9 +210,9 @@ public class Utils
 
             using (MemoryStream memoryStream = new MemoryStream(buffer))
             {
-                using (CryptoStream cryptoStream = new CryptoStream((Stream)memoryStream, decryptor, CryptoStreamMode.Read))
+                using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                 {
-                    using (StreamReader streamReader = new StreamReader((Stream)cryptoStream))
+                    using (StreamReader streamReader = new StreamReader(cryptoStream))
                     {
                         return streamReader.ReadToEnd();
                     }

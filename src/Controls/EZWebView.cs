@@ -117,8 +117,7 @@ namespace GarreZo.Controls
             // the script.
             this.Dispatcher.DispatchAsync(async () =>
             {
-                var result = await this.EvaluateJavaScriptAsync("DownloadBlobFile('" + url + "')");
-                return result;
+                return await this.EvaluateJavaScriptAsync("DownloadBlobFile('" + url + "')");
             });
         }
 

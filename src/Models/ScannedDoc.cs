@@ -53,7 +53,7 @@ namespace GarreZo.Models
             get => _CanMoveDown;
             set
             {
-                _CanMoveDown = value; ;
+                _CanMoveDown = value;
             }
         }
 

@@ -31,7 +31,7 @@ namespace GarreZo.Services
                 ["fcmToken"] = token
             };
 
-            var request = _restClient.CreateRequest(new HttpMethod("POST"), endpoint, user, null, null, null, "application/json", payload.ToString(), false);
+            var request = _restClient.CreateRequest(HttpMethod.Post, endpoint, user, null, null, null, "application/json", payload.ToString(), false);
 
             var (response, resultMessages, statusCode) = await _restClient.ExecuteAsync<string>(request);
 

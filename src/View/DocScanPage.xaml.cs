@@ -55,7 +55,7 @@ namespace GarreZo.View
         {
             // Copies the reordered items back into vm.Images so that page order is the order used
             // to build the PDF.
-            if ((ColView.ItemsSource as ObservableCollection<ScannedDoc>) is ObservableCollection<ScannedDoc> obsCollection){
+            if (ColView.ItemsSource is ObservableCollection<ScannedDoc> obsCollection){
                 _reorderedPaths = obsCollection.Select(doc => doc.Path).ToList();    
                 vm.Images.Clear();
                 foreach (var doc in  obsCollection){
@@ -161,7 +161,7 @@ namespace GarreZo.View
             base.OnAppearing();
             if(DeviceInfo.Platform == DevicePlatform.iOS && DeviceInfo.Idiom == DeviceIdiom.Tablet){
                 
-                if ((this.ColView.ItemsLayout as LinearItemsLayout) is LinearItemsLayout linearLayout)
+                if (this.ColView.ItemsLayout is LinearItemsLayout linearLayout)
                 {
                     linearLayout.ItemSpacing = 0;
                 }

@@ -237,7 +237,7 @@ namespace GarreZo.View
             var cookieManager = Android.Webkit.CookieManager.Instance;
             cookieManager.RemoveAllCookies(null);
             cookieManager.Flush();
-            if ((webViewAlert.Handler as IElementHandler).PlatformView is Android.Webkit.WebView androidWebView)
+            if (webViewAlert.Handler.PlatformView is Android.Webkit.WebView androidWebView)
             {
                 androidWebView.ClearCache(true);
             }

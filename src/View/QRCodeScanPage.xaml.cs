@@ -53,7 +53,6 @@ public partial class QRCodeScanPage : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
-        var lCode = GarreZo.Common.Utils.LanguageCode;
     }
 
     protected override void OnDisappearing()

@@ -297,7 +297,7 @@ namespace GarreZo.ViewModels
                 // create an SKFileWStream to store the document
                 using (var wstream = SKFileWStream.OpenStream(Utils.PDF_PATH))
                 // create a PDF document
-                using (var document = SKDocument.CreatePdf(wstream, (float)300))
+                using (var document = SKDocument.CreatePdf(wstream, 300))
                 {
                     if (document == null) return;
                     foreach (var img in Images)

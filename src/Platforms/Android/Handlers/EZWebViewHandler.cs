@@ -138,8 +138,7 @@ namespace GarreZo.Platforms.Android.Handlers
         {
             try
             {
-                var dt = await SecureStorage.Default.GetAsync("cached_date");
-                string date = dt;
+                string date = await SecureStorage.Default.GetAsync("cached_date");
                 DateTime storedDate;
                 // RoundtripKind reads back the "o" format written below; an unparsable or missing
                 // value forces a clear.

@@ -2,7 +2,6 @@ using Android.Content;
 using Android.Webkit;
 using Android.App;
 using Android;
-using Android.Webkit;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.Widget;

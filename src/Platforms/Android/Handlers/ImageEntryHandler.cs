@@ -16,7 +16,6 @@ namespace GarreZo.Platforms.Android.Handlers
         protected override AppCompatEditText CreatePlatformView()
         {
             AppCompatEditText nativeEntry = new AppCompatEditText(Context);
-            Controls.ImageEntry element = VirtualView as Controls.ImageEntry;
             Init();
             if (!string.IsNullOrEmpty(Element.Image))
             {
