@@ -261,14 +261,14 @@ namespace GarreZo
                             {
                                 var window = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault();
                                 var rootNavigation = window?.Page?.Navigation;
-                                var currentPagee = rootNavigation?.NavigationStack.LastOrDefault();
+                                var topPage = rootNavigation?.NavigationStack.LastOrDefault();
 
                                 // Only a notification for the organization that is already current
                                 // reaches the web page; a notification for any other saved
                                 // organization is dropped here without switching session.
                                 if (App.database.GetCurrentUser()?.CompanyCode == matchingUser.CompanyCode)
                                 {
-                                    if (currentPagee is HomeWebPage homeWebPage)
+                                    if (topPage is HomeWebPage homeWebPage)
                                     {
                                         if (homeWebPage.IsUserAuthenicated)
                                         {
@@ -320,7 +320,7 @@ namespace GarreZo
                             {
                                 var window = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault();
                                 var nav = window?.Page?.Navigation;
-                                var currentPagee = nav?.NavigationStack.LastOrDefault();
+                                var topPage = nav?.NavigationStack.LastOrDefault();
 
                                 // If the tapped notification belongs to the current organization
                                 // and its authenticated home page is on top, the app just opens
@@ -329,7 +329,7 @@ namespace GarreZo
                                 // switches organization.
                                 if (App.database.GetCurrentUser()?.CompanyCode == matchingUser.CompanyCode)
                                 {
-                                    if (currentPagee is HomeWebPage homeWebPage && homeWebPage.IsUserAuthenicated)
+                                    if (topPage is HomeWebPage homeWebPage && homeWebPage.IsUserAuthenicated)
                                     {
                                         homeWebPage.NavigateToCommunication();
                                         return;

@@ -40,8 +40,8 @@ public class Utils
         }
         catch (Exception ex)
         {
-            var resourceName2 = $"GarreZo.Languages.content-en.json";
-            using (var stream = assembly.GetManifestResourceStream(resourceName2))
+            var fallbackResourceName = $"GarreZo.Languages.content-en.json";
+            using (var stream = assembly.GetManifestResourceStream(fallbackResourceName))
             using (var reader = new StreamReader(stream))
             {
                 json = reader.ReadToEnd();

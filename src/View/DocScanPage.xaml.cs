@@ -132,7 +132,7 @@ namespace GarreZo.View
                 // Navigation has to run on the UI thread, not on the worker thread.
                 await Application.Current.Dispatcher.DispatchAsync(async () =>
                 {
-                    shareFile();
+                    returnToPortal();
                 });
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ namespace GarreZo.View
         }
 
 
-        void shareFile()
+        void returnToPortal()
         {
             Navigation.PopAsync();
         }

@@ -83,7 +83,7 @@ namespace GarreZo.View
             viewModel.OverLay = true;
         }
 
-        private void OnShowOverlayClicked2(object sender, EventArgs e)
+        private void OnLanguageOverlayClicked(object sender, EventArgs e)
         {
             viewModel.NonpriorityLanguageoverLay = !viewModel.NonpriorityLanguageoverLay;
         }

@@ -334,16 +334,16 @@ namespace GarreZo.ViewModels
                                 // 3024x4032 page into 1512x2016 and drops any odd remainder.
                                 // Resize must be above zero, and a side smaller than resize
                                 // becomes zero.
-                                var resized2 = new SKImageInfo(bitmap.Width / resize, bitmap.Height / resize);
-                                using var resizedBitmap2 = bitmap.Resize(resized2, quality);
+                                var resizedInfo = new SKImageInfo(bitmap.Width / resize, bitmap.Height / resize);
+                                using var resizedBitmap = bitmap.Resize(resizedInfo, quality);
                                 if (bitmap != skBitmap)
                                     bitmap.Dispose();
 
                                 // begin a new page
-                                using SKCanvas canvas = document.BeginPage(resizedBitmap2.Width, resizedBitmap2.Height);
+                                using SKCanvas canvas = document.BeginPage(resizedBitmap.Width, resizedBitmap.Height);
 
                                 // draw the image
-                                canvas.DrawBitmap(resizedBitmap2, 0, 0);
+                                canvas.DrawBitmap(resizedBitmap, 0, 0);
 
                                 // end the page
                                 document.EndPage();

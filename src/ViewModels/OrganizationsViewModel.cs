@@ -248,20 +248,20 @@ namespace GarreZo.ViewModels
                 Programs.Clear();
                 if (!string.IsNullOrEmpty(this.ProgramsJson))
                 {
-                    var json = JsonConvert.DeserializeObject<ObservableCollection<ProgramModel>>(ProgramsJson);
+                    var allPrograms = JsonConvert.DeserializeObject<ObservableCollection<ProgramModel>>(ProgramsJson);
 
-                    if (json == null)
+                    if (allPrograms == null)
                         return;
 
                     // One header entry per distinct state; each header then gets the programs of
                     // that state. For example, programs in TX, CA and TX give two headers, TX with
                     // two programs and CA with one.
-                    List<ProgramModel> statelist = json.GroupBy(i => i.state).Select(sel => new ProgramModel { state = sel.Key }).ToList();
+                    List<ProgramModel> statelist = allPrograms.GroupBy(i => i.state).Select(sel => new ProgramModel { state = sel.Key }).ToList();
 
                     foreach (var v in statelist)
                     {
                         v.programs = new ObservableCollection<ProgramModel>();
-                        foreach (ProgramModel item in json)
+                        foreach (ProgramModel item in allPrograms)
                         {
                             // Programs without a name take their applicationName, so every row has
                             // a label.
@@ -509,13 +509,13 @@ namespace GarreZo.ViewModels
                             // Sets the backing field directly, so no change notifications are
                             // raised and the JSON is kept for a later ExecuteLoadProgramsCommand.
                             this._ProgramsJson = json;
-                            var json2 = JsonConvert.DeserializeObject<ObservableCollection<ProgramModel>>(json);
-                            List<ProgramModel> statelist = json2.GroupBy(i => i.state).Select(sel => new ProgramModel { state = sel.Key }).ToList();
+                            var allPrograms = JsonConvert.DeserializeObject<ObservableCollection<ProgramModel>>(json);
+                            List<ProgramModel> statelist = allPrograms.GroupBy(i => i.state).Select(sel => new ProgramModel { state = sel.Key }).ToList();
                             tempPrograms = new ObservableCollection<ProgramModel>();
                             foreach (var v in statelist)
                             {
                                 v.programs = new ObservableCollection<ProgramModel>();
-                                foreach (ProgramModel item in json2)
+                                foreach (ProgramModel item in allPrograms)
                                 {
                                     if (item.programName == null)
                                     {

@@ -17,8 +17,8 @@ namespace GarreZo.Platforms.Android.Handlers
         public void OnInstallReferrerServiceDisconnected() => InstallReferrerServiceDisconnected.Invoke();
 
         /// <summary>
-        /// p0 is the setup response code, passed through unchanged.
+        /// The setup response code is passed through unchanged.
         /// </summary>
-        public void OnInstallReferrerSetupFinished(int p0) => InstallReferrerSetupFinished.Invoke(p0);
+        public void OnInstallReferrerSetupFinished(int responseCode) => InstallReferrerSetupFinished.Invoke(responseCode);
     }
 }

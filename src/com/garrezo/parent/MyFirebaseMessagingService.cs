@@ -41,9 +41,9 @@ namespace com.garrezo.parent
             // through OnNewIntent instead of a new instance being created.
             intent.AddFlags(ActivityFlags.ClearTop | ActivityFlags.SingleTop);
             
-            foreach (var key in data)
+            foreach (var entry in data)
             {
-                intent.PutExtra(key.Key, key.Value);
+                intent.PutExtra(entry.Key, entry.Value);
             }
 
             var pendingIntentFlags = PendingIntentFlags.UpdateCurrent;
