@@ -45,8 +45,6 @@ namespace GarreZo.Common
             return Task.CompletedTask;
         }
 
-        public Task updateCurrentUserAsync(UserLogin user) => InsertOrUpdateUserLogin(user);
-
         public Task DeleteUserLogin(UserLogin user)
         {
             database.Delete(user);

@@ -303,13 +303,13 @@ public partial class HomeWebPage : ContentPage
                 var words = action.Split('#');
                 user.Language = words[1];
                 Utils.LanguageCode = user.Language;
-                App.Database.updateCurrentUserAsync(user);
+                App.Database.InsertOrUpdateUserLogin(user);
             }
             else if (action.StartsWith("ACCESSIBILITY#")) {
 
                 var words = action.Split('#');
                 user.AccessibilitySettingsJson = words[1];
-                App.Database.updateCurrentUserAsync(user);
+                App.Database.InsertOrUpdateUserLogin(user);
 
              }
             else if (action.StartsWith("data:"))

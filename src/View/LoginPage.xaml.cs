@@ -300,7 +300,7 @@ namespace GarreZo.View
                         user.API_DEM = Utils.GetAPI_Name("Demographics", releaseVersion);
                         user.API_COM = Utils.GetAPI_Name("Communication", releaseVersion);
                         user.API_CUST = Utils.GetAPI_Name("Customer", releaseVersion);
-                        App.Database.updateCurrentUserAsync(user);
+                        App.Database.InsertOrUpdateUserLogin(user);
                     }
                 });
             }

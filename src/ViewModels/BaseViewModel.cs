@@ -138,7 +138,7 @@ namespace GarreZo.ViewModels
             if (user != null)
             {
                 user.AccessibilitySettingsJson = json;
-                App.Database.updateCurrentUserAsync(user);
+                App.Database.InsertOrUpdateUserLogin(user);
             }
             ApplyAccessibility();
         }
@@ -182,7 +182,7 @@ namespace GarreZo.ViewModels
             if (user != null)
             {
                 user.Language = language.Code;
-                App.Database.updateCurrentUserAsync(user);
+                App.Database.InsertOrUpdateUserLogin(user);
             }
             onLanguageChanged();
         }

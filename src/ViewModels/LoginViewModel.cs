@@ -157,7 +157,7 @@ namespace GarreZo.ViewModels
                 user.firstName = (string)token["firstName"];
                 user.lastName = (string)token["lastName"];
                 user.accessType = (string)token["accessType"];
-                await App.Database.updateCurrentUserAsync(user);
+                await App.Database.InsertOrUpdateUserLogin(user);
                 Utils.UserEmail = user.userName;
                 Utils.AccessType = user.accessType;
                 Utils.Token = user.access_token;
@@ -191,7 +191,7 @@ namespace GarreZo.ViewModels
             user.IsBiometricEnabled = await Application.Current.Windows[0].Page.DisplayAlert(Utils.GetText("login.biometric_title"), Utils.GetText("login.biometric_question"), Utils.GetText("common.yes"), Utils.GetText("common.no"));
             if (user.IsBiometricEnabled)
                 user.passwordEnc = Utils.EncryptString(await BiometricKey(), password);
-            await App.Database.updateCurrentUserAsync(user);
+            await App.Database.InsertOrUpdateUserLogin(user);
         }
 
         /// <summary>
