@@ -9,7 +9,7 @@ using ZXing.Common;
 
 namespace GarreZo.Tests;
 
-/// <summary>Organization codes: scanned (job 3), looked up and enrolled (job 4), managed (job 5), from an app link (job 11).</summary>
+/// <summary>Organization codes: scanned, looked up and enrolled, managed, from an app link.</summary>
 public class OrganizationTests
 {
     static string QrImage(string text)

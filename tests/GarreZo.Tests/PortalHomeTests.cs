@@ -8,7 +8,7 @@ using SkiaSharp;
 
 namespace GarreZo.Tests;
 
-/// <summary>The portal inside the app (job 8), its document scan (job 9) and notifications (job 10).</summary>
+/// <summary>The portal inside the app, its document scan and notifications.</summary>
 public class PortalHomeTests
 {
     static async Task<(Window, HomeWebPage)> OpenHome()

@@ -4,7 +4,7 @@ using GarreZo.Services;
 
 namespace GarreZo.Tests;
 
-/// <summary>What the app posts to the portal: error reports (job 13) and the device registration (job 10).</summary>
+/// <summary>What the app posts to the portal: error reports and the device registration.</summary>
 public class PortalTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace GarreZo.Tests;
 
-/// <summary>Language and accessibility (job 2) and the device theme (job 12).</summary>
+/// <summary>Language, accessibility and the device theme.</summary>
 public class SettingsTests
 {
     static bool Themed<T>() => Application.Current.Resources.MergedDictionaries.OfType<T>().Any();

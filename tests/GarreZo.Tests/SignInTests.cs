@@ -5,7 +5,7 @@ using GarreZo.ViewModels;
 
 namespace GarreZo.Tests;
 
-/// <summary>Sign in with the password (job 6) and with a fingerprint (job 7).</summary>
+/// <summary>Sign in with the password and with a fingerprint.</summary>
 public class SignInTests
 {
     [Fact]
