@@ -14,7 +14,6 @@ using GarreZo.Models;
 using Microsoft.Maui.Controls;
 using System.Text;
 using Newtonsoft.Json;
-using System.Diagnostics;
 using Newtonsoft.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -152,8 +151,6 @@ namespace GarreZo.Common
         /// </summary>
         public async Task<(T result, string content, HttpStatusCode? statusCode)> ExecuteAsync<T>(HttpRequestMessage request)
         {
-            var stopwatch = new Stopwatch();
-
             try
             {
                 if (request.RequestUri == null)
@@ -161,10 +158,7 @@ namespace GarreZo.Common
                     throw new ArgumentNullException(nameof(request), "Endpoint cannot be null or empty in your request.");
                 }
 
-                // Timing covers only SendAsync, not reading the body.
-                stopwatch.Start();
                 HttpResponseMessage response = await _httpClient.SendAsync(request);
-                stopwatch.Stop();
 
                 string content = await response.Content.ReadAsStringAsync();
 
@@ -225,13 +219,11 @@ namespace GarreZo.Common
             }
             catch (HttpRequestException httpEx)
             {
-                stopwatch.Stop();
                 // The rethrown message adds method and URL.
                 throw new HttpRequestException($"Error during {request.Method} request to {request.RequestUri}: {httpEx.Message}");
             }
             catch (Exception ex)
             {
-                stopwatch.Stop();
                 // Also catches the timeout cancellation and the null-URI check above, rethrowing
                 // them as a plain Exception.
                 throw new Exception($"Unexpected error during {request.Method} request to {request.RequestUri}: {ex.Message}");

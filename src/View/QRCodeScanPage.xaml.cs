@@ -50,11 +50,6 @@ public partial class QRCodeScanPage : ContentPage
         }
     }
 
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
-    }
-
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
